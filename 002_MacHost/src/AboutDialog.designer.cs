@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace MacHost
+{
+	[Register ("AboutDialog")]
+	partial class AboutDialog
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}

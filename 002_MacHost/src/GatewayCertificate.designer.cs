@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace MacHost
+{
+	[Register ("GatewayCertificate")]
+	partial class GatewayCertificate
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace MacHost
+{
+	[Register ("GatewayError")]
+	partial class GatewayError
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}
