@@ -13,6 +13,8 @@ using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Host.Services;
 using Proxy.Mono.Common.MsgServer;
 using Proxy.Mono.Platform;
+using PrxCom = Proxy.Mono.Utility.PrxCom;
+using PrxConfig = Proxy.Mono.Utility.PrxConfig;
 
 namespace MacHost
 {
@@ -515,7 +517,7 @@ namespace MacHost
         {
             // The x.y.z is Apple App Store friendly for the application version
             NSString sValue = (NSString)NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"];
-            string[] Tokens = sValue.Split('.');
+            string[] Tokens = ((string)sValue).Split('.');
 
             switch (Tokens.Length)
             {

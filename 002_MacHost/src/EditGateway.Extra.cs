@@ -43,6 +43,28 @@ namespace MacHost {
 		}
 
 		/// <summary>
+		/// Takes the typed values; a changed gateway is tested before the dialog closes, an
+		/// unchanged one closes at once.
+		/// </summary>
+		void HandleOk (object sender, EventArgs e)
+		{
+			string port = comboPort.StringValue.Trim ();
+			Port = port == (string)StandardPort || port.Length == 0 ? 0 : int.Parse (port);
+			Protocol = comboProtocol.StringValue;
+			StationSpecifier = txtStationSpecifier.StringValue.Trim ();
+
+			if (Port == OriginalPort && Protocol == OriginalProtocol && StationSpecifier == OriginalStationSpecifier) {
+				NSApplication.SharedApplication.StopModal ();
+				this.Window.Close ();
+				return;
+			}
+
+			IsChanged = true;
+			IsCanceled = false;
+			TestGateway ();
+		}
+
+		/// <summary>
 		/// The test runs asynchronously and the outcome comes through
 		/// OnTestGatewayConnectionReport, so this always returns true. The inputs stay disabled
 		/// until the report arrives.

@@ -8,6 +8,7 @@ using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Transport.Security;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Host.PhEnum;
+using PrxConfig = Proxy.Mono.Utility.PrxConfig;
 
 namespace MacHost {
 	public partial class EditGatewayController {

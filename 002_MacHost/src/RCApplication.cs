@@ -14,6 +14,8 @@ using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Transport.PrxNetClient.Asf;
 using Proxy.Mono.Utility;
 using Proxy.Mono.Utility.PrxLog;
+using PrxConfig = Proxy.Mono.Utility.PrxConfig;
+using PrxPlatformInfo = Proxy.Mono.Utility.PrxPlatformInfo;
 
 namespace MacHost
 {
@@ -41,7 +43,12 @@ namespace MacHost
             /// <summary>
             /// There was an error
             /// </summary>
-            ERROR
+            ERROR,
+
+            /// <summary>
+            /// Capturing ended because the module closed
+            /// </summary>
+            COMPLETED
         };
 
         /// <summary>

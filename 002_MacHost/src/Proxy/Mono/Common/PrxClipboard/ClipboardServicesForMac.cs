@@ -21,7 +21,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 		private Mono.Utility.PrxCom.PrxCriticalSection critsec_;
 
-		private System.nint changeCount_;
+		private nint changeCount_;
 		private bool enableEvents_;
 
 		private bool settingClipboardContents_;
@@ -102,7 +102,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 			// not echoed back to the remote side.
 			if (!this.settingClipboardContents_)
 			{
-				System.nint newCount = ProxyDataObjectForMac.GetChangeCount();
+				nint newCount = ProxyDataObjectForMac.GetChangeCount();
 
 				if (newCount != changeCount_)
 				{
@@ -129,7 +129,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 			// Only an enabled TCP descriptor yields a protocol; otherwise the out values stay none
 			// and -1 and false is returned.
-			var descriptor = Host.PhSettings.Settings.Instance.Protocols.ByName("TCP");
+			var descriptor = Proxy.Mono.Host.PhSettings.Settings.Instance.Protocols.ByName("TCP");
 
 			if (descriptor != null && descriptor.IsEnabled)
 			{
@@ -146,7 +146,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 		public void SignalReverseConnection(string reference)
 		{
-			Host.PhServer.Server.Instance.SignalReverseConnection(reference);
+			Proxy.Mono.Host.PhServer.Server.Instance.SignalReverseConnection(reference);
 		}
 
 

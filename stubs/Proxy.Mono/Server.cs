@@ -1,0 +1,295 @@
+// Replacement for the vendor's remote-control server: it connects out to each configured gateway
+// over real sockets on this machine (plain TCP, or TLS for WSS/SSL) and reports what happened.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Threading.Tasks;
+using Proxy.Mono.Host.PhSettings;
+using Proxy.Mono.Utility.PrxCom;
+
+namespace Proxy.Mono.Host.PhSettings
+{
+	public enum ReportingModuleEventCode { Stat_Rpt_Idle, Stat_Rpt_Resolve_Gw, Stat_Rpt_Gw_Resolved, Stat_Rpt_Connect_Gw, Stat_Rpt_Gw_Connected, Stat_Rpt_Upd_Gw_Cfg }
+
+	public class StatRpt
+	{
+		public static StatRpt Instance { get; } = new StatRpt ();
+		public delegate void OnStatusReportingProgress (ReportingModuleEventCode eventCode, string info);
+		public event OnStatusReportingProgress StatusReportingProgress;
+		public Tuple<ReportingModuleEventCode, string> LastStatusReportingProgress { get; private set; }
+
+		internal void Report (ReportingModuleEventCode code, string info)
+		{
+			LastStatusReportingProgress = Tuple.Create (code, info);
+			StatusReportingProgress?.Invoke (code, info);
+		}
+	}
+}
+
+namespace Proxy.Mono.Host.PhServer
+{
+	public class AppIdEventArgs : EventArgs
+	{
+		public AppIdEventArgs (Guid id) { Id = id; }
+		public Guid Id { get; }
+	}
+
+	public interface IHostApplication
+	{
+		event EventHandler<AppIdEventArgs> ApplicationDisconnected;
+		void Start ();
+		bool Stop ();
+		Guid Id { get; }
+		string Application { get; }
+		Proxy.Mono.Transport.PrxNetClient.ClientApplication ClientApplicationInstance { get; }
+	}
+
+	// One attempt to reach a gateway: DNS, then TCP, then TLS for WSS and SSL.
+	static class GatewayLink
+	{
+		public static int StandardPort (string protocol) => protocol == "TCP" ? 5002 : 443;
+
+		public class Result
+		{
+			public int HResult;
+			public string Message = "";
+			public string Address = "";
+			public ProxyCertError CertError;
+			public Stream Stream;
+			public TcpClient Client;
+		}
+
+		public static async Task<Result> Connect (string protocol, int port, string station, ProxyCertError previous, Action<ReportingModuleEventCode, string> progress, CancellationToken cancel)
+		{
+			var r = new Result ();
+			var host = station;
+			int colon = station.LastIndexOf (':');
+			if (colon > 0 && int.TryParse (station.Substring (colon + 1), out var p)) { host = station.Substring (0, colon); port = port == 0 ? p : port; }
+			if (port == 0) port = StandardPort (protocol);
+			try {
+				progress (ReportingModuleEventCode.Stat_Rpt_Resolve_Gw, station);
+				var addresses = await Dns.GetHostAddressesAsync (host, cancel);
+				var address = addresses.First ();
+				r.Address = address + ":" + port;
+				progress (ReportingModuleEventCode.Stat_Rpt_Gw_Resolved, r.Address);
+				progress (ReportingModuleEventCode.Stat_Rpt_Connect_Gw, r.Address);
+				r.Client = new TcpClient (address.AddressFamily);
+				using (var timeout = CancellationTokenSource.CreateLinkedTokenSource (cancel)) {
+					timeout.CancelAfter (10000);
+					try { await r.Client.ConnectAsync (address, port, timeout.Token); }
+					catch (OperationCanceledException) when (!cancel.IsCancellationRequested) { throw new SocketException ((int)SocketError.TimedOut); }
+				}
+				r.Stream = r.Client.GetStream ();
+				if (protocol == "WSS" || protocol == "SSL") {
+					X509Certificate2 presented = null;
+					SslPolicyErrors errors = SslPolicyErrors.None;
+					var ssl = new SslStream (r.Stream, false, (s, cert, chain, e) => {
+						presented = cert == null ? null : new X509Certificate2 (cert);
+						errors = e;
+						if (e == SslPolicyErrors.None || previous == null || previous.Action == CertErrorAction.ACCEPT_ANY)
+							return true;
+						return previous.Action == CertErrorAction.ACCEPT_THIS && previous.Cert?.Thumbprint == presented?.Thumbprint;
+					});
+					try {
+						await ssl.AuthenticateAsClientAsync (host);
+					} catch (Exception) when (errors != SslPolicyErrors.None) {
+						r.CertError = new ProxyCertError (CertHResult (errors), new ProxyCertificate (presented?.Subject, presented?.Thumbprint));
+						throw new AuthenticationFailed (r.CertError.Error);
+					}
+					if (errors != SslPolicyErrors.None)
+						r.CertError = previous;
+					r.Stream = ssl;
+				}
+				progress (ReportingModuleEventCode.Stat_Rpt_Gw_Connected, r.Address);
+				r.HResult = HRESULT.S_OK;
+			} catch (Exception e) {
+				r.Client?.Dispose ();
+				r.Client = null;
+				r.Stream = null;
+				r.HResult = ErrorOf (e);
+				r.Message = HRESULT.GetProxyErrorString (r.HResult);
+				if (r.Message.Length == 0) r.Message = e.Message;
+			}
+			return r;
+		}
+
+		class AuthenticationFailed : Exception { public AuthenticationFailed (int hr) { HResult = hr; } }
+
+		static int CertHResult (SslPolicyErrors e)
+			=> e.HasFlag (SslPolicyErrors.RemoteCertificateNameMismatch) ? HRESULT.E_CERT_NAME_MISMATCH
+				: e.HasFlag (SslPolicyErrors.RemoteCertificateChainErrors) ? HRESULT.E_CERT_UNTRUSTED : HRESULT.E_CERT_INVALID;
+
+		static int ErrorOf (Exception e)
+		{
+			switch (e) {
+			case AuthenticationFailed a: return a.HResult;
+			case SocketException s when s.SocketErrorCode == SocketError.ConnectionRefused: return HRESULT.E_CONNECTION_REFUSED;
+			case SocketException s when s.SocketErrorCode == SocketError.TimedOut: return HRESULT.E_TIMEOUT;
+			case SocketException s when s.SocketErrorCode == SocketError.HostNotFound || s.SocketErrorCode == SocketError.TryAgain || s.SocketErrorCode == SocketError.NoData: return HRESULT.E_HOST_NOT_FOUND;
+			default: return HRESULT.E_FAIL;
+			}
+		}
+	}
+
+	public class Server
+	{
+		public static Server Instance { get; } = new Server ();
+		readonly object gate = new object ();
+		readonly Dictionary<GatewayConfig, GatewayLink.Result> links = new Dictionary<GatewayConfig, GatewayLink.Result> ();
+		CancellationTokenSource cancel;
+
+		// Raised whenever a gateway's status changes.
+		public event EventHandler StatusChanged;
+		// Raised when a gateway tells this host to stop.
+		public event EventHandler StopRequested;
+		// What the host installs: its clipboard services and the application for each session.
+		public Proxy.Mono.Common.PrxClipboard.ClipboardServices ClipboardServices { get; set; }
+		public Func<Proxy.Mono.Transport.PrxNetClient.ClientApplication, IHostApplication> ApplicationFactory { get; set; }
+		public bool Running { get; private set; }
+
+		public void Start ()
+		{
+			Running = true;
+			Connect ();
+		}
+
+		public void Stop ()
+		{
+			Running = false;
+			Disconnect ();
+		}
+
+		void Connect ()
+		{
+			CancellationToken token;
+			lock (gate) { cancel = new CancellationTokenSource (); token = cancel.Token; }
+			foreach (var gw in Settings.Instance.GatewayConfigs)
+				Task.Run (() => ConnectGateway (gw, token));
+		}
+
+		void Disconnect ()
+		{
+			lock (gate) {
+				cancel?.Cancel ();
+				foreach (var l in links.Values) l.Client?.Dispose ();
+				links.Clear ();
+			}
+			foreach (var gw in Settings.Instance.GatewayConfigs)
+				gw.IsConnectionActive = false;
+			StatusChanged?.Invoke (this, EventArgs.Empty);
+		}
+
+		async Task ConnectGateway (GatewayConfig gw, CancellationToken token)
+		{
+			gw.LastStatus = GatewayStatus.NotAttempted;
+			gw.LastUpdate = DateTime.Now;
+			var r = await GatewayLink.Connect (gw.Protocol, gw.Port, gw.StationSpecifier, gw.CertError, StatRpt.Instance.Report, token);
+			if (token.IsCancellationRequested) { r.Client?.Dispose (); return; }
+			lock (gate) links [gw] = r;
+			gw.Address = r.Address;
+			gw.LastStatus = r.HResult;
+			gw.LastUpdate = DateTime.Now;
+			if (r.CertError != null) gw.CertError = r.CertError;
+			if (r.Client != null) {
+				gw.LastConnect = DateTime.Now;
+				gw.IsConnectionActive = true;
+				gw.Name = gw.StationSpecifier;
+				StatRpt.Instance.Report (ReportingModuleEventCode.Stat_Rpt_Upd_Gw_Cfg, gw.StationSpecifier);
+			}
+			Settings.Instance.Changed (SettingsID.GatewayStatus);
+			StatusChanged?.Invoke (this, EventArgs.Empty);
+			if (r.Stream != null)
+				await Serve (gw, r, token);
+		}
+
+		// Keeps the link open until the gateway closes it.
+		async Task Serve (GatewayConfig gw, GatewayLink.Result r, CancellationToken token)
+		{
+			try {
+				var reader = new StreamReader (r.Stream);
+				string line;
+				while (!token.IsCancellationRequested && (line = await reader.ReadLineAsync (token)) != null)
+					if (line.Trim () == "stop")
+						StopRequested?.Invoke (this, EventArgs.Empty);
+			} catch (Exception) { }
+			if (token.IsCancellationRequested)
+				return;
+			gw.IsConnectionActive = false;
+			gw.LastStatus = HRESULT.E_FAIL;
+			gw.LastUpdate = DateTime.Now;
+			Settings.Instance.Changed (SettingsID.GatewayStatus);
+			StatusChanged?.Invoke (this, EventArgs.Empty);
+		}
+
+		public void ResendHostStatusToGateways ()
+		{
+			if (!Running) return;
+			Disconnect ();
+			Connect ();
+		}
+
+		public void SystemSuspend () => Disconnect ();
+		public void SystemResume () { if (Running) Connect (); }
+
+		public void TerminateConnection (int reason) { }
+		public void SignalReverseConnection (string reference) { }
+	}
+
+	public class ActiveUserRecord
+	{
+		public string AuthenticatedName { get; internal set; }
+		public int ActiveServices { get; internal set; }
+		public string Address { get; internal set; }
+		public string Gateway { get; internal set; }
+	}
+
+	public class ActiveUserEventArgs : EventArgs
+	{
+		public ActiveUserEventArgs (ActiveUserRecord record) { Record = record; }
+		public ActiveUserRecord Record { get; }
+	}
+
+	public class ActiveUsers
+	{
+		public static ActiveUsers Instance { get; } = new ActiveUsers ();
+		readonly List<ActiveUserRecord> records = new List<ActiveUserRecord> ();
+		public List<ActiveUserRecord> Records { get { lock (records) return records.ToList (); } }
+		public event EventHandler<ActiveUserEventArgs> ActiveUserAdded;
+		public event EventHandler<ActiveUserEventArgs> ActiveUserRemoved;
+		public event EventHandler<ActiveUserEventArgs> ActiveUserChanged;
+		public event EventHandler RecordsChanged;
+	}
+
+	public delegate void TestGatewayConnectionReportHandler (string protocol, int port, string station, int hResult, string message, ProxyCertError certError);
+
+	// One test of a gateway definition, reported once off the main thread.
+	public class TestStatusReportingClient
+	{
+		readonly string protocol, station;
+		readonly int port;
+		readonly CancellationTokenSource cancel = new CancellationTokenSource ();
+		public TestStatusReportingClient (string protocol, int port, string stationSpecifier, object a, object b)
+		{
+			this.protocol = protocol; this.port = port; station = stationSpecifier;
+		}
+		public event TestGatewayConnectionReportHandler TestGatewayConnectionReport;
+
+		public void TestGatewayConnection (object arg)
+		{
+			Task.Run (async () => {
+				var r = await GatewayLink.Connect (protocol, port, station, null, (c, i) => { }, cancel.Token);
+				r.Client?.Dispose ();
+				if (!cancel.IsCancellationRequested)
+					TestGatewayConnectionReport?.Invoke (protocol, port, station, r.HResult, r.Message, r.CertError);
+			});
+		}
+
+		public void Cancel () => cancel.Cancel ();
+	}
+}
