@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text.Json;
 using System.Xml.Linq;
 using ObjCRuntime;
 
@@ -240,18 +242,68 @@ namespace Foundation
 		}
 	}
 
+	// Reaches every running copy on this machine, the posting one included: each copy listens on a
+	// Unix datagram socket in $TMPDIR/machost-notifications and a post goes to all of them.
 	public class NSDistributedNotificationCenter : NSNotificationCenter
 	{
 		public static NSNotificationCenter DefaultCenter { get; } = new NSDistributedNotificationCenter ();
+		static string Folder => Path.Combine (Path.GetTempPath (), "machost-notifications");
+		Socket socket;
+		string socketPath;
+
+		NSDistributedNotificationCenter () { }
+
+		void Listen ()
+		{
+			if (socket != null)
+				return;
+			Directory.CreateDirectory (Folder);
+			socketPath = Path.Combine (Folder, Environment.ProcessId + "-" + Guid.NewGuid ().ToString ("N").Substring (0, 8) + ".sock");
+			socket = new Socket (AddressFamily.Unix, SocketType.Dgram, ProtocolType.Unspecified);
+			socket.Bind (new UnixDomainSocketEndPoint (socketPath));
+			AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { File.Delete (socketPath); } catch (IOException) { } };
+			new System.Threading.Thread (() => {
+				var buffer = new byte[65536];
+				while (true) {
+					int n;
+					try { n = socket.Receive (buffer); } catch (Exception) { return; }
+					try {
+						var doc = JsonDocument.Parse (new ReadOnlyMemory<byte> (buffer, 0, n)).RootElement;
+						var info = new NSMutableDictionary ();
+						foreach (var p in doc.GetProperty ("info").EnumerateObject ())
+							info.Add (new NSString (p.Name), new NSString (p.Value.GetString ()));
+						var obj = doc.GetProperty ("object").GetString ();
+						Deliver (doc.GetProperty ("name").GetString (), obj == null ? null : new NSString (obj), info);
+					} catch (Exception) { }
+				}
+			}) { IsBackground = true, Name = "notifications" }.Start ();
+		}
 
 		public void AddObserver (NSObject observer, Selector selector, string notificationName, string notificationSender, NSNotificationSuspensionBehavior suspensionBehavior)
-			=> Observe (observer, selector.Name, notificationName);
+		{
+			Listen ();
+			Observe (observer, selector.Name, notificationName);
+		}
 
 		public void RemoveObserver (NSObject observer, string notificationName, string notificationSender)
 			=> RemoveObserver (observer, notificationName, (NSObject)null);
 
 		public void PostNotificationName (string name, string anObject, NSDictionary userInfo, bool deliverImmediately)
-			=> Deliver (name, anObject == null ? null : new NSString (anObject), userInfo);
+		{
+			var info = (userInfo?.Items ?? new Dictionary<NSObject, NSObject> ()).ToDictionary (kv => kv.Key.ToString (), kv => kv.Value?.ToString ());
+			var data = JsonSerializer.SerializeToUtf8Bytes (new Dictionary<string, object> { ["name"] = name, ["object"] = anObject, ["info"] = info });
+			if (!Directory.Exists (Folder))
+				return;
+			using (var s = new Socket (AddressFamily.Unix, SocketType.Dgram, ProtocolType.Unspecified))
+				foreach (var path in Directory.GetFiles (Folder, "*.sock")) {
+					try {
+						s.SendTo (data, new UnixDomainSocketEndPoint (path));
+					} catch (SocketException) {
+						// No copy listens there any more.
+						try { File.Delete (path); } catch (IOException) { }
+					}
+				}
+		}
 	}
 
 	public enum NSRunLoopMode { Default, Common, ModalPanel, EventTracking }

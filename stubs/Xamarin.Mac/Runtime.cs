@@ -181,15 +181,18 @@ namespace Foundation
 		{
 			int gen;
 			lock (lines) { lines.Clear (); Ended = false; Available.Reset (); gen = ++generation; }
-			// A copy started by `open` has no user at its input.
-			if (Environment.GetEnvironmentVariable ("MACHOST_INPUT") == "none")
-				return;
+			// A copy started by `open` reads its lines from the FIFO named here, reopened after each
+			// writer, so its input never ends.
+			var fifo = Environment.GetEnvironmentVariable ("MACHOST_INPUT");
 			var input = Console.In;
 			reader = new Thread (() => {
 				string line;
 				try {
-					while ((line = input.ReadLine ()) != null)
-						lock (lines) { if (gen != generation) return; lines.Enqueue (line); Available.Set (); }
+					do {
+						using (var r = fifo == null ? input : new System.IO.StreamReader (fifo))
+							while ((line = r.ReadLine ()) != null)
+								lock (lines) { if (gen != generation) return; lines.Enqueue (line); Available.Set (); }
+					} while (fifo != null);
 				} catch (Exception) { }
 				lock (lines) { if (gen != generation) return; Ended = true; Available.Set (); }
 			}) { IsBackground = true, Name = "stdin" };

@@ -42,6 +42,54 @@ namespace MacHost.Tests
 			File.WriteAllText (Path.Combine (Home, "Library/Preferences/com.brisarix.machod.plist"), plist);
 		}
 
+		// The launch link a copy receives as its GetURL event (what stubs/bin/open hands over).
+		public string LaunchUrl { get; set; }
+
+		/// <summary>
+		/// Starts a copy through stubs/bin/open and returns its input FIFO and output file.
+		/// </summary>
+		public (string input, string output) Open (params string[] args)
+		{
+			var psi = new ProcessStartInfo (Path.Combine (Repo, "stubs/bin/open")) { RedirectStandardOutput = true, UseShellExecute = false };
+			foreach (var a in args)
+				psi.ArgumentList.Add (a);
+			Environment (psi);
+			using (var p = Process.Start (psi)) {
+				var line = p.StandardOutput.ReadToEnd ();
+				p.WaitForExit ();
+				var m = System.Text.RegularExpressions.Regex.Match (line, @"input (\S+), output (\S+)\)");
+				return (m.Groups [1].Value, m.Groups [2].Value);
+			}
+		}
+
+		/// <summary>
+		/// Waits until a file holds the text; returns the file's content.
+		/// </summary>
+		public static string WaitFor (string file, string text, int seconds = 30)
+		{
+			var until = DateTime.UtcNow.AddSeconds (seconds);
+			while (true) {
+				var content = File.Exists (file) ? File.ReadAllText (file) : "";
+				if (content.Contains (text))
+					return content;
+				if (DateTime.UtcNow > until)
+					throw new TimeoutException ($"'{text}' did not appear in:\n{content}");
+				System.Threading.Thread.Sleep (100);
+			}
+		}
+
+		public static void Send (string fifo, string line) => File.AppendAllText (fifo, line + "\n");
+
+		void Environment (ProcessStartInfo psi)
+		{
+			psi.Environment ["HOME"] = Home;
+			psi.Environment ["TMPDIR"] = Home;
+			psi.Environment ["PATH"] = Path.Combine (Repo, "stubs/bin") + ":" + System.Environment.GetEnvironmentVariable ("PATH");
+			psi.Environment ["MACHOST_BUNDLE"] = Bundle;
+			if (LaunchUrl != null)
+				psi.Environment ["MACHOST_OPEN_URL"] = LaunchUrl;
+		}
+
 		public string Run (string args, params string[] input)
 		{
 			var psi = new ProcessStartInfo ("dotnet") {
@@ -50,9 +98,7 @@ namespace MacHost.Tests
 			psi.ArgumentList.Add (Path.Combine (Bundle, "Contents/MacOS/MacHost.dll"));
 			foreach (var a in args.Split (' ', StringSplitOptions.RemoveEmptyEntries))
 				psi.ArgumentList.Add (a);
-			psi.Environment ["HOME"] = Home;
-			psi.Environment ["TMPDIR"] = Home;
-			psi.Environment ["PATH"] = Path.Combine (Repo, "stubs/bin") + ":" + Environment.GetEnvironmentVariable ("PATH");
+			Environment (psi);
 			using (var p = Process.Start (psi)) {
 				var err = p.StandardError.ReadToEndAsync ();
 				var output = p.StandardOutput.ReadToEndAsync ();
