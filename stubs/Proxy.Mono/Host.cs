@@ -142,7 +142,8 @@ namespace Proxy.Mono.Host.PhSettings
 		public string Address { get; internal set; } = "";
 		public string Name { get; internal set; } = "";
 		public string Key => string.Format ("{0}:{1}:{2}", Protocol, Port, StationSpecifier);
-		public Guid GatewayGUID { get; internal set; }
+		// Learned from the gateway's greeting; until then unique to this entry.
+		public Guid GatewayGUID { get; internal set; } = Guid.NewGuid ();
 		public DateTime LastConnect { get; internal set; } = never;
 		public DateTime LastUpdate { get; internal set; } = never;
 		public int Ordinal { get; internal set; }

@@ -75,7 +75,7 @@ namespace Proxy.Mono.Host.PhServer
 			try {
 				progress (ReportingModuleEventCode.Stat_Rpt_Resolve_Gw, station);
 				var addresses = await Dns.GetHostAddressesAsync (host, cancel);
-				var address = addresses.First ();
+				var address = addresses.FirstOrDefault (a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses.First ();
 				r.Address = address + ":" + port;
 				progress (ReportingModuleEventCode.Stat_Rpt_Gw_Resolved, r.Address);
 				progress (ReportingModuleEventCode.Stat_Rpt_Connect_Gw, r.Address);
@@ -92,9 +92,9 @@ namespace Proxy.Mono.Host.PhServer
 					var ssl = new SslStream (r.Stream, false, (s, cert, chain, e) => {
 						presented = cert == null ? null : new X509Certificate2 (cert);
 						errors = e;
-						if (e == SslPolicyErrors.None || previous == null || previous.Action == CertErrorAction.ACCEPT_ANY)
+						if (e == SslPolicyErrors.None || previous?.Action == CertErrorAction.ACCEPT_ANY)
 							return true;
-						return previous.Action == CertErrorAction.ACCEPT_THIS && previous.Cert?.Thumbprint == presented?.Thumbprint;
+						return previous?.Action == CertErrorAction.ACCEPT_THIS && previous.Cert?.Thumbprint == presented?.Thumbprint;
 					});
 					try {
 						await ssl.AuthenticateAsClientAsync (host);
@@ -208,16 +208,21 @@ namespace Proxy.Mono.Host.PhServer
 				await Serve (gw, r, token);
 		}
 
-		// Keeps the link open until the gateway closes it.
+		// Serves the gateway's lines until it closes the link (README: the gateway link).
 		async Task Serve (GatewayConfig gw, GatewayLink.Result r, CancellationToken token)
 		{
+			var link = new Link (gw, r.Stream);
 			try {
+				link.Send ("host {0} {1}", Settings.Instance.WorkstationID, Settings.Instance.StationNameEvaluated.Replace (' ', '_'));
 				var reader = new StreamReader (r.Stream);
 				string line;
-				while (!token.IsCancellationRequested && (line = await reader.ReadLineAsync (token)) != null)
-					if (line.Trim () == "stop")
-						StopRequested?.Invoke (this, EventArgs.Empty);
+				while (!token.IsCancellationRequested && (line = await reader.ReadLineAsync (token)) != null) {
+					var words = line.Trim ().Split (new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+					if (words.Length > 0 && !Handle (link, words, line.Trim ()))
+						break;
+				}
 			} catch (Exception) { }
+			link.Closed ();
 			if (token.IsCancellationRequested)
 				return;
 			gw.IsConnectionActive = false;
@@ -225,6 +230,40 @@ namespace Proxy.Mono.Host.PhServer
 			gw.LastUpdate = DateTime.Now;
 			Settings.Instance.Changed (SettingsID.GatewayStatus);
 			StatusChanged?.Invoke (this, EventArgs.Empty);
+		}
+
+		// One gateway's open link; what the host sends reaches the gateway as lines.
+		class Link
+		{
+			public readonly GatewayConfig Gateway;
+			readonly Stream stream;
+			public Link (GatewayConfig gw, Stream s) { Gateway = gw; stream = s; }
+			public readonly object Gate = new object ();
+			public TextWriter Writer => writer ?? (writer = TextWriter.Synchronized (new StreamWriter (stream) { AutoFlush = true, NewLine = "\n" }));
+			TextWriter writer;
+			public void Send (string format, params object[] args) { try { Writer.WriteLine (format, args); } catch (Exception) { } }
+			public Action OnClosed = () => { };
+			public void Closed () => OnClosed ();
+		}
+
+		// One line from the gateway; false ends the link.
+		bool Handle (Link link, string[] words, string line)
+		{
+			var gw = link.Gateway;
+			switch (words [0]) {
+			case "hello" when words.Length >= 3 && Guid.TryParse (words [2], out var guid):
+				gw.Name = words [1];
+				gw.GatewayGUID = guid;
+				Settings.Instance.Changed (SettingsID.GatewayStatus);
+				StatusChanged?.Invoke (this, EventArgs.Empty);
+				return true;
+			case "stop":
+				StopRequested?.Invoke (this, EventArgs.Empty);
+				return true;
+			default:
+				link.Send ("unknown {0}", words [0]);
+				return true;
+			}
 		}
 
 		public void ResendHostStatusToGateways ()

@@ -159,9 +159,15 @@ namespace AppKit
 
 	public class NSWindow : NSResponder
 	{
-		public NSWindow () { }
-		public NSWindow (IntPtr handle) : base (handle) { }
-		public NSWindow (NSCoder coder) : base (coder) { }
+		[ThreadStatic] internal static CGRect? NibFrame;
+		public NSWindow () { TakeNibFrame (); }
+		public NSWindow (IntPtr handle) : base (handle) { TakeNibFrame (); }
+		public NSWindow (NSCoder coder) : base (coder) { TakeNibFrame (); }
+		void TakeNibFrame ()
+		{
+			Frame = NibFrame ?? new CGRect (0, 0, 400, 300);
+			NibFrame = null;
+		}
 
 		public string Title { get; set; } = "";
 		public CGRect Frame { get; private set; }

@@ -16,7 +16,7 @@ namespace AppKit
 				Terminate (null);
 				return;
 			}
-			var words = line.Trim ().Split (new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+			var words = line.Trim ().Split (new[] { ' ' }, line.TrimStart ().StartsWith ("drag") ? 4 : 3, StringSplitOptions.RemoveEmptyEntries);
 			if (words.Length == 0)
 				return;
 			var arg = words.Length > 1 ? line.Trim ().Substring (words [0].Length).Trim () : "";
@@ -28,11 +28,21 @@ namespace AppKit
 			}
 		}
 
+		// A control of the frontmost window, else of the other visible windows front to back (which
+		// then comes to the front); while a modal window is up, only of that window.
 		NSObject Named (string name)
 		{
-			var w = FrontWindow;
-			return w?.Named.FirstOrDefault (n => n.Key == name).Value
-				?? w?.Named.FirstOrDefault (n => string.Equals (n.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+			var front = FrontWindow;
+			var windows = new[] { front }.Concat (modals.Count > 0 ? new NSWindow[0] : Windows.Where (w => w.IsVisible && w != front).Reverse ());
+			foreach (var w in windows.Where (w => w != null)) {
+				var o = w.Named.FirstOrDefault (n => n.Key == name).Value
+					?? w.Named.FirstOrDefault (n => string.Equals (n.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+				if (o != null) {
+					Ordered (w);
+					return o;
+				}
+			}
+			return null;
 		}
 
 		static int Int (string s) => int.Parse (s, CultureInfo.InvariantCulture);
@@ -110,6 +120,8 @@ namespace AppKit
 				w.Close ();
 				return true;
 			case "drag": {
+				if (words.Length > 3)
+					w = Windows.LastOrDefault (x => x.IsVisible && x.Title == words [3]);
 				if (w == null)
 					return false;
 				var grab = new CGPoint (10, 10);
@@ -124,6 +136,8 @@ namespace AppKit
 						Console.WriteLine ("  menu {0}{1}{2}", i.Title, i.State == NSCellStateValue.On ? " [on]" : "", i.Enabled ? "" : " [disabled]");
 					return StatusItem?.Menu != null;
 				}
+				if (arg.Length > 0)
+					w = Windows.LastOrDefault (x => x.IsVisible && x.Title == arg);
 				if (w == null)
 					return false;
 				Print (w);

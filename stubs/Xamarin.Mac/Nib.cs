@@ -75,6 +75,11 @@ namespace Foundation
 				Type t = custom != null ? Registered (custom) : null;
 				if (t == null && !elements.TryGetValue (e.Name.LocalName, out t))
 					continue;
+				if (e.Name.LocalName == "window") {
+					// The frame is there before the window's constructor runs, as with initWithCoder:.
+					var r = e.Elements ("rect").FirstOrDefault (x => Attr (x, "key") == "contentRect");
+					NSWindow.NibFrame = new CGRect (Num (r, "x", 0), Num (r, "y", 0), Num (r, "width", 400), Num (r, "height", 300));
+				}
 				var o = (NSObject)Create (t);
 				objects [id] = o;
 				created.Add (o);
@@ -151,8 +156,6 @@ namespace Foundation
 			switch (o) {
 			case NSWindow w:
 				w.Title = Attr (e, "title") ?? "";
-				var r = e.Elements ("rect").FirstOrDefault (x => Attr (x, "key") == "contentRect");
-				w.SetFrame (new CGRect (Num (r, "x", 0), Num (r, "y", 0), Num (r, "width", 400), Num (r, "height", 300)), false);
 				var style = e.Elements ("windowStyleMask").FirstOrDefault ();
 				if (style != null)
 					w.Closable = Yes (style, "closable");

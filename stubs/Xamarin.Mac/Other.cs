@@ -25,9 +25,13 @@ namespace AppKit
 
 		public string[] Types => types.ToArray ();
 
+		// The legacy name of the plain-text type is the same type.
+		static string Uti (string type) => type == "NSStringPboardType" ? NSPasteboard.NSStringType : type;
+
 		// Data a provider renders lazily is asked for on the first read.
 		public NSData GetDataForType (string type)
 		{
+			type = Uti (type);
 			if (!data.ContainsKey (type) && Providers.TryGetValue (type, out var p))
 				p.ProvideDataForType (NSPasteboard.GeneralPasteboard, this, type);
 			return data.TryGetValue (type, out var d) ? new NSData (d) : null;
@@ -39,8 +43,8 @@ namespace AppKit
 			return d == null ? null : Encoding.UTF8.GetString (d.ToArray ());
 		}
 
-		public bool SetDataForType (NSData data, string type) { Put (type); this.data [type] = data.ToArray (); return true; }
-		public bool SetStringForType (string str, string type) { Put (type); data [type] = Encoding.UTF8.GetBytes (str ?? ""); return true; }
+		public bool SetDataForType (NSData data, string type) { type = Uti (type); Put (type); this.data [type] = data.ToArray (); return true; }
+		public bool SetStringForType (string str, string type) { type = Uti (type); Put (type); data [type] = Encoding.UTF8.GetBytes (str ?? ""); return true; }
 
 		public bool SetDataProviderForTypes (INSPasteboardItemDataProvider dataProvider, string[] types)
 		{

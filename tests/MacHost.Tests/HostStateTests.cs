@@ -1,0 +1,114 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace MacHost.Tests
+{
+	public class HostStateTests
+	{
+		public static int ClosedPort ()
+		{
+			var l = new TcpListener (IPAddress.Loopback, 0);
+			l.Start ();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop ();
+			return port;
+		}
+
+		static string Lines (string output, string prefix) => string.Join ("\n", output.Split ('\n').Where (l => l.StartsWith (prefix)));
+
+		[Fact]
+		public void StatusIconFollowsTheGatewayLinks ()
+		{
+			using (var gw = new LoopbackGateway ())
+			using (var app = new AppProcess ()) {
+				// No gateway: the host runs and keeps the loading icon.
+				var output = app.Run ("-debug", "wait 1", "print menu", "quit");
+				Assert.Equal ("status: host-loading.png", Lines (output, "status:"));
+				Assert.Contains ("menu Active Users [disabled]", output);
+				Assert.Contains ("menu Terminate Connection [disabled]", output);
+
+				// One gateway answers: idle.
+				app.WriteConfig ($"gateways=TCP,{gw.Port},127.0.0.1;TCP,{ClosedPort ()},127.0.0.1");
+				output = app.Run ("-debug", "wait 1", "quit");
+				Assert.Equal ("status: host-loading.png\nstatus: host-idle.png", Lines (output, "status:"));
+				gw.WaitFor ("host ");
+
+				// Every gateway fails: error.
+				app.WriteConfig ($"gateways=TCP,{ClosedPort ()},127.0.0.1;TCP,0,no-such-host.invalid");
+				output = app.Run ("-debug", "wait 2", "quit");
+				Assert.Equal ("status: host-loading.png\nstatus: host-error.png", Lines (output, "status:"));
+			}
+		}
+
+		[Fact]
+		public void ControlPanelShowsStateAndItsButtonsWork ()
+		{
+			using (var gw = new LoopbackGateway ())
+			using (var app = new AppProcess ()) {
+				app.WriteConfig ("show_bug_panel=True", $"gateways=TCP,{gw.Port},127.0.0.1");
+				var output = app.Run ("-debug", "wait 1", "print Control Panel", "drag 25 -10 Control Panel", "click btnExit", "Cancel", "click btnSettings", "print", "quit");
+				Assert.Contains ("background: ~BugPanelBackground~-Connected.png", output);
+				Assert.Contains ("btnTerminate: Terminate image Terminate-Disabled.png [disabled]", output);
+				Assert.Contains ("btnAlert: Alert image Alert-Disabled.png [disabled]", output);
+				Assert.Matches (@"window moved: Control Panel to 645,-58", output);
+				Assert.Contains ("alert: Do you really want to quit?", output);
+				Assert.Contains ("window opened: Host Settings", output);
+			}
+			using (var app = new AppProcess ()) {
+				app.WriteConfig ("show_bug_panel=True", $"gateways=TCP,{ClosedPort ()},127.0.0.1");
+				var output = app.Run ("-debug", "wait 2", "print Control Panel", "click btnAlert", "print", "close", "quit");
+				Assert.Contains ("background: ~BugPanelBackground~-Error.png", output);
+				Assert.Contains ("btnAlert: Alert image Alert-Up.png\n", output);
+				Assert.Contains ("window opened: Gateway Errors", output);
+				Assert.Contains ("is reporting error code 0x8007274d. The error message is: 'The connection was refused by the gateway.'", output);
+			}
+		}
+
+		[Fact]
+		public void GatewayErrorsWindowStepsCopiesAndOpensSettings ()
+		{
+			using (var app = new AppProcess ()) {
+				int refused1 = ClosedPort (), refused2 = ClosedPort ();
+				app.WriteConfig ("show_bug_panel=True", $"gateways=TCP,{refused1},127.0.0.1;TCP,{refused2},localhost");
+				var output = app.Run ("-debug", "wait 2", "click btnAlert", "print", "click btnErrorForward", "print", "click btnCopyToClipboard", "paste", "click btnEditHostSettings", "print", "quit");
+				Assert.Contains ("txtErrorNumbering: Error 1 of 2", output);
+				Assert.Contains ("txtErrorNumbering: Error 2 of 2", output);
+				Assert.Contains ($"pasteboard: The Gateway configuration 'localhost via TCP' is reporting error code 0x8007274d.", output);
+				Assert.Contains ("window closed: Gateway Errors\nwindow opened: Host Settings", output);
+			}
+		}
+
+		[Fact]
+		public void AcceptingTheCertificateRetriesAndClosesTheErrors ()
+		{
+			using (var gw = new LoopbackGateway (tls: true))
+			using (var app = new AppProcess ()) {
+				app.WriteConfig ("show_bug_panel=True", $"gateways=SSL,{gw.Port},127.0.0.1");
+				var output = app.Run ("-debug", "wait 2", "click btnAlert", "print", "click btnAcceptCert", "print", "click btnAcceptThis", "click btnOk", "wait 2", "print menu", "quit");
+				Assert.Contains ("btnAcceptCert: Accept SSL Certificate...\n", output);
+				Assert.Contains ("window opened: Gateway Certificate", output);
+				Assert.Equal ("window opened: Gateway Errors\nwindow opened: Gateway Certificate\nwindow closed: Gateway Certificate\nwindow closed: Gateway Errors", Lines (output, "window ").Substring (Lines (output, "window ").IndexOf ("window opened: Gateway Errors")));
+				// The retry honours the decision: the link comes up.
+				Assert.Equal ("status: host-loading.png\nstatus: host-error.png\nstatus: host-loading.png\nstatus: host-idle.png", Lines (output, "status:"));
+				gw.WaitFor ("host ");
+			}
+		}
+
+		[Fact]
+		public void SystemSleepSuspendsAndWakeResumes ()
+		{
+			using (var gw = new LoopbackGateway ())
+			using (var app = new AppProcess ()) {
+				app.WriteConfig ($"gateways=TCP,{gw.Port},127.0.0.1");
+				app.Run ("-debug", "wait 1", "screensleep", "wait 1", "sleep", "wait 1", "wake", "wait 1", "quit");
+				var received = gw.WaitFor ("host ", 2);
+				// Display sleep leaves the link; system sleep closes it and wake opens it again.
+				Assert.Equal (2, gw.Connections);
+				Assert.Contains ("(closed)", received);
+			}
+		}
+	}
+}
