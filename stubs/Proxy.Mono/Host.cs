@@ -92,10 +92,13 @@ namespace Proxy.Mono.Host.PhSettings
 		public string Name { get; }
 		public string Key { get; }
 		public UserModeImageType ImageType { get; }
-		public int ImageQuality { get; set; }
-		public int CaptureFrequency { get; set; }
+		int quality, capture, bandwidth;
+		public int ImageQuality { get => quality; set { quality = value; Changed (); } }
+		public int CaptureFrequency { get => capture; set { capture = value; Changed (); } }
 		// Bytes per second, -1 for unlimited.
-		public int BandwidthLimit { get; set; }
+		public int BandwidthLimit { get => bandwidth; set { bandwidth = value; Changed (); } }
+		// A change to the profile in use changes the host's remote-control configuration.
+		void Changed () { if (Settings.Loaded && Settings.Instance.CurrentProfileKey == Key) Settings.Instance.Changed (SettingsID.HostRCConfiguration); }
 		public int ForegroundPollingFrequency { get; }
 		public int BackgroundPollingFrequency { get; }
 	}
@@ -178,6 +181,7 @@ namespace Proxy.Mono.Host.PhSettings
 	{
 		static Settings instance;
 		public static Settings Instance => instance ?? (instance = new Settings ());
+		internal static bool Loaded => instance != null;
 
 		readonly Dictionary<string, string> values = new Dictionary<string, string> ();
 		readonly Dictionary<string, string> tags = new Dictionary<string, string> ();

@@ -21,7 +21,7 @@ namespace AppKit
 				return;
 			var arg = words.Length > 1 ? line.Trim ().Substring (words [0].Length).Trim () : "";
 			try {
-				if (!Handle (words [0], words, arg))
+				if (!Handle (words [0], words, arg, line))
 					Console.WriteLine ("input: cannot do '{0}'", line.Trim ());
 			} catch (Exception e) when (e is FormatException || e is ArgumentException) {
 				Console.WriteLine ("input: {0}: {1}", line.Trim (), e.Message);
@@ -47,7 +47,7 @@ namespace AppKit
 
 		static int Int (string s) => int.Parse (s, CultureInfo.InvariantCulture);
 
-		bool Handle (string command, string[] words, string arg)
+		bool Handle (string command, string[] words, string arg, string line)
 		{
 			var w = FrontWindow;
 			switch (command) {
@@ -74,7 +74,9 @@ namespace AppKit
 				var name = words.Length > 1 ? words [1] : "";
 				if (!(Named (name) is NSTextField f) || !f.Enabled || f.Hidden)
 					return false;
-				f.StringValue = words.Length > 2 ? words [2] : "";
+				// The text is everything after the name and one space.
+				var start = line.IndexOf (name, line.IndexOf ("type", StringComparison.Ordinal) + 4, StringComparison.Ordinal) + name.Length + 1;
+				f.StringValue = start < line.Length ? line.Substring (start) : "";
 				f.EndEditing ();
 				return true;
 			}
