@@ -142,6 +142,7 @@ namespace Proxy.Mono.Host.PhServer
 		public static Server Instance { get; } = new Server ();
 		readonly object gate = new object ();
 		readonly Dictionary<GatewayConfig, GatewayLink.Result> links = new Dictionary<GatewayConfig, GatewayLink.Result> ();
+		readonly HashSet<GatewayConfig> attempted = new HashSet<GatewayConfig> ();
 		CancellationTokenSource cancel;
 
 		// Raised whenever a gateway's status changes.
@@ -155,12 +156,34 @@ namespace Proxy.Mono.Host.PhServer
 
 		public void Start ()
 		{
+			if (!Running)
+				Settings.Instance.SettingsChangedOccasionally += OnSettingsChanged;
 			Running = true;
 			Connect ();
 		}
 
+		// Gateways added to the list are reached at once; removed ones are let go.
+		void OnSettingsChanged (int id)
+		{
+			if (id != (int)SettingsID.GatewayConfigs || !Running)
+				return;
+			var configs = Settings.Instance.GatewayConfigs.ToList ();
+			CancellationToken token;
+			lock (gate) {
+				token = cancel.Token;
+				foreach (var gone in links.Keys.Where (g => !configs.Contains (g)).ToList ()) {
+					links [gone].Client?.Dispose ();
+					links.Remove (gone);
+				}
+			}
+			foreach (var gw in configs.Where (g => attempted.Add (g)))
+				Task.Run (() => ConnectGateway (gw, token));
+		}
+
 		public void Stop ()
 		{
+			if (Running)
+				Settings.Instance.SettingsChangedOccasionally -= OnSettingsChanged;
 			Running = false;
 			Disconnect ();
 		}
@@ -169,8 +192,10 @@ namespace Proxy.Mono.Host.PhServer
 		{
 			CancellationToken token;
 			lock (gate) { cancel = new CancellationTokenSource (); token = cancel.Token; }
-			foreach (var gw in Settings.Instance.GatewayConfigs)
+			foreach (var gw in Settings.Instance.GatewayConfigs) {
+				attempted.Add (gw);
 				Task.Run (() => ConnectGateway (gw, token));
+			}
 		}
 
 		void Disconnect ()
@@ -179,6 +204,7 @@ namespace Proxy.Mono.Host.PhServer
 				cancel?.Cancel ();
 				foreach (var l in links.Values) l.Client?.Dispose ();
 				links.Clear ();
+				attempted.Clear ();
 			}
 			foreach (var gw in Settings.Instance.GatewayConfigs)
 				gw.IsConnectionActive = false;
@@ -324,8 +350,9 @@ namespace Proxy.Mono.Host.PhServer
 			Task.Run (async () => {
 				var r = await GatewayLink.Connect (protocol, port, station, null, (c, i) => { }, cancel.Token);
 				r.Client?.Dispose ();
+				// A gateway reached whose certificate failed is reported as reachable, with the error.
 				if (!cancel.IsCancellationRequested)
-					TestGatewayConnectionReport?.Invoke (protocol, port, station, r.HResult, r.Message, r.CertError);
+					TestGatewayConnectionReport?.Invoke (protocol, port, station, r.CertError != null ? 0 : r.HResult, r.Message, r.CertError);
 			});
 		}
 

@@ -156,14 +156,14 @@ namespace Proxy.Mono.Utility.PrxCom
 		public static string GetProxyErrorString (int hr)
 		{
 			switch (hr) {
-			case E_CONNECTION_REFUSED: return "The connection was refused by the gateway.";
-			case E_TIMEOUT: return "The connection to the gateway timed out.";
-			case E_HOST_NOT_FOUND: return "The gateway's name could not be resolved.";
-			case E_CERT_UNTRUSTED: return "The gateway's certificate is not trusted.";
-			case E_CERT_NAME_MISMATCH: return "The gateway's certificate does not match its name.";
-			case E_CERT_INVALID: return "The gateway's certificate is not valid.";
-			case E_ACCESSDENIED: return "Access is denied.";
-			case E_FAIL: return "Unspecified error.";
+			case E_CONNECTION_REFUSED: return "The connection was refused by the gateway";
+			case E_TIMEOUT: return "The connection to the gateway timed out";
+			case E_HOST_NOT_FOUND: return "The gateway's name could not be resolved";
+			case E_CERT_UNTRUSTED: return "The gateway's certificate is not trusted";
+			case E_CERT_NAME_MISMATCH: return "The gateway's certificate does not match its name";
+			case E_CERT_INVALID: return "The gateway's certificate is not valid";
+			case E_ACCESSDENIED: return "Access is denied";
+			case E_FAIL: return "Unspecified error";
 			default: return "";
 			}
 		}

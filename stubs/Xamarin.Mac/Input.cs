@@ -102,6 +102,18 @@ namespace AppKit
 				}
 				return false;
 			}
+			case "key": {
+				// A key equivalent typed into a field, e.g. "key txtName cmd+shift+z".
+				if (!(Named (words.Length > 1 ? words [1] : "") is NSTextField f) || words.Length < 3)
+					return false;
+				var parts = words [2].ToLowerInvariant ().Split ('+');
+				NSEventModifierMask mask = 0;
+				foreach (var m in parts.Take (parts.Length - 1))
+					mask |= m == "cmd" ? NSEventModifierMask.CommandKeyMask : m == "shift" ? NSEventModifierMask.ShiftKeyMask
+						: m == "ctrl" ? NSEventModifierMask.ControlKeyMask : m == "alt" ? NSEventModifierMask.AlternateKeyMask
+						: m == "caps" ? NSEventModifierMask.AlphaShiftKeyMask : throw new FormatException ("unknown modifier " + m);
+				return f.PerformKeyEquivalent (new NSEvent { Type = NSEventType.KeyDown, CharactersIgnoringModifiers = parts.Last (), ModifierFlags = mask });
+			}
 			case "slide": {
 				if (!(Named (words.Length > 1 ? words [1] : "") is NSSlider s) || !s.Enabled)
 					return false;

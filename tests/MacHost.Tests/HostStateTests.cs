@@ -37,7 +37,7 @@ namespace MacHost.Tests
 				gw.WaitFor ("host ");
 
 				// Every gateway fails: error.
-				app.WriteConfig ($"gateways=TCP,{ClosedPort ()},127.0.0.1;TCP,0,no-such-host.invalid");
+				app.WriteConfig ($"gateways=TCP,{ClosedPort ()},127.0.0.1;TCP,{ClosedPort ()},127.0.0.2");
 				output = app.Run ("-debug", "wait 2", "quit");
 				Assert.Equal ("status: host-loading.png\nstatus: host-error.png", Lines (output, "status:"));
 			}
@@ -63,7 +63,7 @@ namespace MacHost.Tests
 				Assert.Contains ("background: ~BugPanelBackground~-Error.png", output);
 				Assert.Contains ("btnAlert: Alert image Alert-Up.png\n", output);
 				Assert.Contains ("window opened: Gateway Errors", output);
-				Assert.Contains ("is reporting error code 0x8007274d. The error message is: 'The connection was refused by the gateway.'", output);
+				Assert.Contains ("is reporting error code 0x8007274d. The error message is: 'The connection was refused by the gateway'.", output);
 			}
 		}
 
