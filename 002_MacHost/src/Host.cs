@@ -140,10 +140,7 @@ namespace MacHost
 			}
 		}
 
-		/// <summary>
-		/// A session's application while it shares the screen.
-		/// </summary>
-		internal void ApplicationStarted (IHostApplication app)
+		private void ApplicationStarted (IHostApplication app)
 		{
 			lock (applications)
 				applications.Add (app);
@@ -166,18 +163,23 @@ namespace MacHost
 		}
 
 		/// <summary>
-		/// Asks the local user and blocks until the answer; one prompt at a time.
+		/// Asks the local user and blocks until the answer; one prompt at a time. A granted
+		/// session shares this host's screen.
 		/// </summary>
 		public bool PermissionToConnectGranted (string Application, IHostApplication AppInstance, string Gateway)
 		{
-			if (!RequiresPermissionToConnect (Application))
-				return true;
-			lock (permissionLock) {
-				permissionAnswered.Reset ();
-				ui.PermissionToConnectGrantedAsync (Application, AppInstance, Gateway);
-				permissionAnswered.WaitOne ();
-				return lastGranted;
+			bool granted = true;
+			if (RequiresPermissionToConnect (Application)) {
+				lock (permissionLock) {
+					permissionAnswered.Reset ();
+					ui.PermissionToConnectGrantedAsync (Application, AppInstance, Gateway);
+					permissionAnswered.WaitOne ();
+					granted = lastGranted;
+				}
 			}
+			if (granted)
+				ApplicationStarted (AppInstance);
+			return granted;
 		}
 
 		public void UserNotification (string Title, string Text)

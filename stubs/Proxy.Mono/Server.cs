@@ -11,6 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Proxy.Mono.Host.PhSettings;
+using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Utility.PrxCom;
 
 namespace Proxy.Mono.Host.PhSettings
@@ -237,7 +238,7 @@ namespace Proxy.Mono.Host.PhServer
 		// Serves the gateway's lines until it closes the link (README: the gateway link).
 		async Task Serve (GatewayConfig gw, GatewayLink.Result r, CancellationToken token)
 		{
-			var link = new Link (gw, r.Stream);
+			var link = new Link (gw, r.Stream) { Peer = r.Client.Client.LocalEndPoint?.ToString () };
 			try {
 				link.Send ("host {0} {1}", Settings.Instance.WorkstationID, Settings.Instance.StationNameEvaluated.Replace (' ', '_'));
 				var reader = new StreamReader (r.Stream);
@@ -268,9 +269,47 @@ namespace Proxy.Mono.Host.PhServer
 			public TextWriter Writer => writer ?? (writer = TextWriter.Synchronized (new StreamWriter (stream) { AutoFlush = true, NewLine = "\n" }));
 			TextWriter writer;
 			public void Send (string format, params object[] args) { try { Writer.WriteLine (format, args); } catch (Exception) { } }
-			public Action OnClosed = () => { };
-			public void Closed () => OnClosed ();
+			public string Peer;
+			// The session on this link, if one is open.
+			public ClientApplication Client;
+			public ActiveUserRecord User;
+			public void Closed () => Instance.EndSession (this);
 		}
+
+		readonly List<Link> sessions = new List<Link> ();
+
+		// Opens a remote-control session for a user on this link; the host makes its application.
+		void OpenSession (Link link, string user, string application, bool viewOnly)
+		{
+			EndSession (link);
+			var client = new ClientApplication (link.Writer);
+			client.CurrentConnection.Application = application;
+			client.CurrentConnection.Peer.DisplayName = link.Gateway.Name;
+			link.Client = client;
+			link.User = new ActiveUserRecord { AuthenticatedName = user, ActiveServices = viewOnly ? 1 : 2, Address = link.Peer, Gateway = link.Gateway.Name };
+			lock (sessions) sessions.Add (link);
+			ActiveUsers.Instance.Add (link.User);
+			var app = ApplicationFactory?.Invoke (client);
+			link.Send ("session {0}", app?.Id);
+			app?.Start ();
+		}
+
+		void EndSession (Link link)
+		{
+			ClientApplication client;
+			lock (sessions) {
+				client = link.Client;
+				link.Client = null;
+				sessions.Remove (link);
+			}
+			if (client == null)
+				return;
+			client.RaiseDisconnected ();
+			ActiveUsers.Instance.Remove (link.User);
+		}
+
+		static WireProtocolViewerEnteredJointArgs Viewer<T> (string[] w) where T : WireProtocolViewerEnteredJointArgs, new ()
+			=> new T { TypeFlags = int.Parse (w [1]), DisplayName = w [2], AuthenticatedName = w [3], Address = w [4] };
 
 		// One line from the gateway; false ends the link.
 		bool Handle (Link link, string[] words, string line)
@@ -286,10 +325,54 @@ namespace Proxy.Mono.Host.PhServer
 			case "stop":
 				StopRequested?.Invoke (this, EventArgs.Empty);
 				return true;
-			default:
-				link.Send ("unknown {0}", words [0]);
+			case "session" when words.Length >= 3:
+				OpenSession (link, words [1], words [2], words.Length > 3 && words [3] == "view");
+				return true;
+			case "end":
+				EndSession (link);
 				return true;
 			}
+			var c = link.Client;
+			if (c == null) {
+				link.Send ("no-session {0}", words [0]);
+				return true;
+			}
+			switch (words [0]) {
+			case "begin-reading":
+				c.RaiseBeginReading ();
+				break;
+			case "start":
+				c.RaiseRequestStart ();
+				break;
+			case "input" when words.Length == 2:
+				c.Incoming.Add (Convert.FromHexString (words [1]));
+				break;
+			case "pause" when words.Length >= 5:
+				c.RaisePause (new WireProtocolPauseTime { PauseID = uint.Parse (words [1]), Flags = uint.Parse (words [2]), TextAttributes = byte.Parse (words [3]),
+					WhitespaceAttributes = byte.Parse (words [4]), Message = string.Join (" ", words.Skip (5)).Replace ("\\n", "\n") });
+				break;
+			case "resume" when words.Length == 2:
+				c.RaiseResume (new WireProtocolResumeTime { PauseID = uint.Parse (words [1]) });
+				break;
+			case "autocheckpoint" when words.Length == 5:
+				c.RaiseAutocheckpoint (new WireProtocolRequestAutocheckpoint { IdAlgorithm = ushort.Parse (words [1]), MinCheckpointBytes = uint.Parse (words [2]),
+					MaxCheckpointBytes = uint.Parse (words [3]), CheckpointSeconds = uint.Parse (words [4]) });
+				break;
+			case "screen" when words.Length == 7:
+				c.RaiseScreenParameters (new WireProtocolScreenParameters { OverrideHostSettings = words [1] == "1", ImageQuality = int.Parse (words [2]),
+					CaptureFreq = int.Parse (words [3]), FgFreq = int.Parse (words [4]), BgFreq = int.Parse (words [5]), BandwidthLimit = int.Parse (words [6]) });
+				break;
+			case "join" when words.Length == 5:
+				c.RaiseJoined (Viewer<WireProtocolViewerEnteredJointArgs> (words));
+				break;
+			case "leave" when words.Length == 5:
+				c.RaiseLeft ((WireProtocolViewerLeftJointArgs)Viewer<WireProtocolViewerLeftJointArgs> (words));
+				break;
+			default:
+				link.Send ("unknown {0}", words [0]);
+				break;
+			}
+			return true;
 		}
 
 		public void ResendHostStatusToGateways ()
@@ -302,7 +385,16 @@ namespace Proxy.Mono.Host.PhServer
 		public void SystemSuspend () => Disconnect ();
 		public void SystemResume () { if (Running) Connect (); }
 
-		public void TerminateConnection (int reason) { }
+		// Ends the open sessions; their gateways are told why.
+		public void TerminateConnection (int reason)
+		{
+			Link[] open;
+			lock (sessions) open = sessions.ToArray ();
+			foreach (var link in open) {
+				link.Send ("terminated {0:X8}", reason);
+				Task.Run (() => EndSession (link));
+			}
+		}
 		public void SignalReverseConnection (string reference) { }
 	}
 
@@ -325,6 +417,20 @@ namespace Proxy.Mono.Host.PhServer
 		public static ActiveUsers Instance { get; } = new ActiveUsers ();
 		readonly List<ActiveUserRecord> records = new List<ActiveUserRecord> ();
 		public List<ActiveUserRecord> Records { get { lock (records) return records.ToList (); } }
+
+		internal void Add (ActiveUserRecord r)
+		{
+			lock (records) records.Add (r);
+			ActiveUserAdded?.Invoke (this, new ActiveUserEventArgs (r));
+			RecordsChanged?.Invoke (this, EventArgs.Empty);
+		}
+
+		internal void Remove (ActiveUserRecord r)
+		{
+			lock (records) if (!records.Remove (r)) return;
+			ActiveUserRemoved?.Invoke (this, new ActiveUserEventArgs (r));
+			RecordsChanged?.Invoke (this, EventArgs.Empty);
+		}
 		public event EventHandler<ActiveUserEventArgs> ActiveUserAdded;
 		public event EventHandler<ActiveUserEventArgs> ActiveUserRemoved;
 		public event EventHandler<ActiveUserEventArgs> ActiveUserChanged;

@@ -78,6 +78,40 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
 	public delegate void MediumHandlerIncomingStoppedHandler (IAsfMediumHandlerIncoming sender);
 
+	// The peer's input bytes; a read waits for them and returns 0 once the channel is closed.
+	class InputStream : Stream
+	{
+		readonly System.Collections.Concurrent.BlockingCollection<byte[]> chunks = new System.Collections.Concurrent.BlockingCollection<byte[]> ();
+		byte[] current = new byte[0];
+		int position;
+
+		internal void Add (byte[] data) { try { chunks.Add (data); } catch (InvalidOperationException) { } }
+
+		public override int Read (byte[] buffer, int offset, int count)
+		{
+			while (position == current.Length) {
+				if (!chunks.TryTake (out current, System.Threading.Timeout.Infinite))
+					return 0;
+				position = 0;
+			}
+			int n = Math.Min (count, current.Length - position);
+			Array.Copy (current, position, buffer, offset, n);
+			position += n;
+			return n;
+		}
+
+		protected override void Dispose (bool disposing) { chunks.CompleteAdding (); base.Dispose (disposing); }
+		public override bool CanRead => true;
+		public override bool CanSeek => false;
+		public override bool CanWrite => false;
+		public override long Length => throw new NotSupportedException ();
+		public override long Position { get => throw new NotSupportedException (); set => throw new NotSupportedException (); }
+		public override void Flush () { }
+		public override long Seek (long offset, SeekOrigin origin) => throw new NotSupportedException ();
+		public override void SetLength (long value) => throw new NotSupportedException ();
+		public override void Write (byte[] buffer, int offset, int count) => throw new NotSupportedException ();
+	}
+
 	// One viewer's remote-control channel; what the host sends goes to the peer as text lines.
 	public class ClientApplication
 	{
@@ -99,12 +133,31 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
 		public Connection CurrentConnection { get; } = new Connection ();
 		public Stream OutgoingStream { get; private set; } = new MemoryStream ();
-		public Stream IncomingStream { get; internal set; } = Stream.Null;
+		public Stream IncomingStream => Incoming;
+		internal readonly InputStream Incoming = new InputStream ();
 		public WireProtocolScreenParameters OverridenScreenParams { get; internal set; }
 
+		// What the peer sends.
+		internal void RaiseRequestStart () => RequestStart?.Invoke (this, EventArgs.Empty);
+		internal void RaiseBeginReading () => BeginReading?.Invoke (this, EventArgs.Empty);
+		internal void RaiseDisconnected () => Disconnected?.Invoke (this, new DisconnectedEventArgs ());
+		internal void RaisePause (WireProtocolPauseTime e) => RequestPauseTime?.Invoke (this, e);
+		internal void RaiseResume (WireProtocolResumeTime e) => RequestResumeTime?.Invoke (this, e);
+		internal void RaiseAutocheckpoint (WireProtocolRequestAutocheckpoint e) => RequestAutocheckpoint?.Invoke (this, e);
+		internal void RaiseScreenParameters (WireProtocolScreenParameters e) { OverridenScreenParams = e; RequestScreenParameters?.Invoke (this, e); }
+		internal void RaiseJoined (WireProtocolViewerEnteredJointArgs e) => ViewerEnteredJoint?.Invoke (this, e);
+		internal void RaiseLeft (WireProtocolViewerLeftJointArgs e) => ViewerLeftJoint?.Invoke (this, e);
+
+		bool closed;
+
+		// Nothing reaches the peer once the channel is closed.
 		void Send (string line, params object[] args)
 		{
-			lock (peer) { peer.WriteLine (args.Length == 0 ? line : string.Format (line, args)); peer.Flush (); }
+			lock (peer) {
+				if (closed) return;
+				peer.WriteLine (args.Length == 0 ? line : string.Format (line, args));
+				peer.Flush ();
+			}
 		}
 
 		public void LocalSinkAttached () => Send ("sink-attached");
@@ -125,7 +178,12 @@ namespace Proxy.Mono.Transport.PrxNetClient
 		public void SetBandwidth (int limit) => Send ("bandwidth {0}", limit);
 		public void SendFyiActualScreenParameters (bool flag, uint imageType, uint imageQuality, uint captureFrequency, uint foregroundPolling, uint backgroundPolling, uint bandwidthLimit)
 			=> Send ("screen-parameters {0} {1} {2} {3} {4} {5}", imageType, imageQuality, captureFrequency, foregroundPolling, backgroundPolling, bandwidthLimit);
-		public void Close (bool arg) { Send ("close"); IncomingStream.Dispose (); }
+		public void Close (bool arg)
+		{
+			Send ("close");
+			lock (peer) closed = true;
+			Incoming.Dispose ();
+		}
 
 		// Screen data the host wrote reaches the peer as one base64 line.
 		void FlushOutgoing ()

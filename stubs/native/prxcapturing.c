@@ -1,7 +1,9 @@
 /* Stand-in for the screen and input device (libprxcapturing): a stream of messages in the
    module's own format (8-byte header: little-endian size including the header, then opcode).
    Start queues a checkpoint, a blank frame sized from the attributes and "screen completed";
-   refresh queues another such checkpoint. Keyboard and mouse events are printed on stderr. */
+   refresh queues another such checkpoint. While capturing, an unchanged-screen update (a small
+   SCREEN_DATA and "screen completed") follows refresh_rate times a second. Keyboard and mouse
+   events are printed on stderr. */
 #include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -23,6 +25,21 @@ static unsigned char *queue;
 static size_t queued, capacity;
 static int running, closed;
 static prxcap_attr_t attr;
+static struct timespec next_update;
+
+static void schedule_update(void)
+{
+    long ms = attr.refresh_rate > 0 ? 1000 / attr.refresh_rate : 1000;
+    clock_gettime(CLOCK_REALTIME, &next_update);
+    next_update.tv_sec += ms / 1000;
+    next_update.tv_nsec += (ms % 1000) * 1000000L;
+    if (next_update.tv_nsec >= 1000000000L) { next_update.tv_sec++; next_update.tv_nsec -= 1000000000L; }
+}
+
+static int before(const struct timespec *a, const struct timespec *b)
+{
+    return a->tv_sec < b->tv_sec || (a->tv_sec == b->tv_sec && a->tv_nsec < b->tv_nsec);
+}
 
 static void put(const void *data, size_t size)
 {
@@ -51,6 +68,7 @@ static void queue_checkpoint(void)
     put_message(OP_CHECKPOINT, 0);
     put_message(OP_SCREEN_DATA, (size_t)(64 + 16 * (attr.compression_rate > 0 ? attr.compression_rate : 1)));
     put_message(OP_SCREEN_COMPLETED, 0);
+    schedule_update();
     pthread_cond_broadcast(&cond);
 }
 
@@ -126,9 +144,16 @@ int prxcap_has_data(int wait_ms)
     until.tv_nsec += (long)(wait_ms % 1000) * 1000000L;
     if (until.tv_nsec >= 1000000000L) { until.tv_sec++; until.tv_nsec -= 1000000000L; }
     pthread_mutex_lock(&lock);
-    while (!closed && queued == 0)
-        if (pthread_cond_timedwait(&cond, &lock, &until) == ETIMEDOUT)
-            break;
+    while (!closed && queued == 0) {
+        int update = running && before(&next_update, &until);
+        if (pthread_cond_timedwait(&cond, &lock, update ? &next_update : &until) == ETIMEDOUT) {
+            if (!update)
+                break;
+            put_message(OP_SCREEN_DATA, 16);
+            put_message(OP_SCREEN_COMPLETED, 0);
+            schedule_update();
+        }
+    }
     rc = closed ? PRXCAP_ERR_CLOSED : queued ? 0 : PRXCAP_ETIMEDOUT;
     pthread_mutex_unlock(&lock);
     return rc;

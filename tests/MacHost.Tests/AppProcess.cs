@@ -65,12 +65,12 @@ namespace MacHost.Tests
 		/// <summary>
 		/// Waits until a file holds the text; returns the file's content.
 		/// </summary>
-		public static string WaitFor (string file, string text, int seconds = 30)
+		public static string WaitFor (string file, string text, int count = 1, int seconds = 30)
 		{
 			var until = DateTime.UtcNow.AddSeconds (seconds);
 			while (true) {
 				var content = File.Exists (file) ? File.ReadAllText (file) : "";
-				if (content.Contains (text))
+				if (System.Text.RegularExpressions.Regex.Matches (content, System.Text.RegularExpressions.Regex.Escape (text)).Count >= count)
 					return content;
 				if (DateTime.UtcNow > until)
 					throw new TimeoutException ($"'{text}' did not appear in:\n{content}");
