@@ -250,6 +250,7 @@ namespace Proxy.Mono.Host.PhServer
 				}
 			} catch (Exception) { }
 			link.Closed ();
+			r.Client.Dispose ();
 			if (token.IsCancellationRequested)
 				return;
 			gw.IsConnectionActive = false;
@@ -325,6 +326,8 @@ namespace Proxy.Mono.Host.PhServer
 			case "stop":
 				StopRequested?.Invoke (this, EventArgs.Empty);
 				return true;
+			case "dh" when words.Length == 4:
+				return KeyExchange (link, words);
 			case "session" when words.Length >= 3:
 				OpenSession (link, words [1], words [2], words.Length > 3 && words [3] == "view");
 				return true;
@@ -373,6 +376,30 @@ namespace Proxy.Mono.Host.PhServer
 				break;
 			}
 			return true;
+		}
+
+		// The gateway sends p, g and its public key (hex, "-" for none); the host answers with its
+		// public key and the first 8 bytes of the SHA-256 of the shared secret. A failed exchange
+		// refuses the link.
+		bool KeyExchange (Link link, string[] words)
+		{
+			var factory = Proxy.Mono.Transport.Security.DiffieHellmanProvider.Factory;
+			try {
+				byte[] Hex (string w) => w == "-" ? new byte[0] : Convert.FromHexString (w);
+				using (var dh = factory.Create ()) {
+					if (!dh.Init (Hex (words [1]), Hex (words [2]), 256))
+						throw new InvalidOperationException ("Bad Diffie-Hellman parameters.");
+					var pub = dh.CreateKeyExchange ();
+					var secret = dh.DecryptKeyExchange (Hex (words [3]));
+					var print = System.Security.Cryptography.SHA256.HashData (secret).Take (8).ToArray ();
+					link.Send ("dh {0} {1}", Convert.ToHexString (pub), Convert.ToHexString (print));
+				}
+				return true;
+			} catch (Exception e) {
+				Proxy.Mono.Utility.Debug.Log.WriteError ("Key exchange with gateway {0} failed: {1}", link.Gateway.StationSpecifier, e.Message);
+				link.Send ("dh-error {0}", e.Message);
+				return false;
+			}
 		}
 
 		public void ResendHostStatusToGateways ()
