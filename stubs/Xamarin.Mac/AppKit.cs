@@ -66,6 +66,9 @@ namespace AppKit
 
 		public static void Init ()
 		{
+			// On macOS the Personal folder is the home folder.
+			if (Environment.GetEnvironmentVariable ("XDG_DOCUMENTS_DIR") == null)
+				Environment.SetEnvironmentVariable ("XDG_DOCUMENTS_DIR", Environment.GetEnvironmentVariable ("HOME"));
 			shared = new NSApplication ();
 			MainLoop.Reset ();
 		}

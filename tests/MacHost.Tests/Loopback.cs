@@ -16,6 +16,8 @@ namespace MacHost.Tests
 	{
 		readonly TcpListener listener = new TcpListener (IPAddress.Loopback, 0);
 		public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]> ();
+		// Paths served slowly, a kilobyte every 100 ms.
+		public readonly HashSet<string> Slow = new HashSet<string> ();
 
 		public LoopbackHttp ()
 		{
@@ -40,7 +42,11 @@ namespace MacHost.Tests
 						body = body ?? Encoding.ASCII.GetBytes ("not found");
 						var head = Encoding.ASCII.GetBytes ($"HTTP/1.1 {(found ? "200 OK" : "404 Not Found")}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
 						stream.Write (head, 0, head.Length);
-						stream.Write (body, 0, body.Length);
+						for (int i = 0; i < body.Length; i += 1024) {
+							stream.Write (body, i, Math.Min (1024, body.Length - i));
+							if (Slow.Contains (path))
+								Thread.Sleep (100);
+						}
 					}
 				});
 			}
