@@ -176,10 +176,9 @@ namespace Proxy.Mono.Common.PrxDataObject
 		public bool IsDuplicateFormat (uint format, uint history) => (history & Bit (format)) != 0;
 		public void RecordFormat (ref uint history, uint format) => history |= Bit (format);
 
-		// Plain text is redundant next to Unicode text, and a bitmap next to a DIB.
+		// A bitmap is redundant next to a DIB.
 		public bool IsRedundantFormat (uint format, uint types, Dictionary<uint, string> names)
-			=> (format == CF_TEXT || format == CF_OEMTEXT) && (types & Bit (CF_UNICODETEXT)) != 0
-				|| format == CF_BITMAP && (types & Bit (CF_DIB)) != 0;
+			=> format == CF_BITMAP && (types & Bit (CF_DIB)) != 0;
 
 		// Takes the peer's list of formats, with no data yet.
 		public Task DelayRenderDataset (ClipboardMessageServer server)
@@ -192,24 +191,62 @@ namespace Proxy.Mono.Common.PrxDataObject
 			return Task.CompletedTask;
 		}
 
-		// Asks the peer for a format's data; a file's contents go to the path its entry holds.
+		// Asks the peer for a format's data. A remote file's contents go to the path (UTF-16) the
+		// request holds, which its cache entry then keeps.
 		public async Task<int> RenderDataViaDataset (FormatEtc fmtetc)
 		{
+			const int E_FAIL = unchecked ((int)0x80004005);
 			var entry = GetCacheEntry (fmtetc) ?? fmtetc;
 			if (server == null)
-				return unchecked ((int)0x80004005);
-			var data = await server.PeerData (entry);
+				return E_FAIL;
+			var data = await server.PeerData (fmtetc);
 			if (data == null)
-				return unchecked ((int)0x80004005);
-			if (entry.format_ == CF_FILECONTENTS && !entry.local_ && entry.data_ != null) {
-				var path = Encoding.Unicode.GetString (entry.data_).TrimEnd ('\0');
-				using (var s = GetWriteStreamForFile (path))
+				return E_FAIL;
+			if (fmtetc.format_ == CF_FILECONTENTS && !fmtetc.local_ && fmtetc.data_ != null) {
+				var path = Encoding.Unicode.GetString (fmtetc.data_).TrimEnd ('\0');
+				using (var s = GetWriteStreamForFile (path)) {
+					if (s == null)
+						return E_FAIL;
 					s.Write (data, 0, data.Length);
+				}
+				entry.data_ = fmtetc.data_;
 				return 0;
 			}
 			entry.data_ = data;
 			entry.size_ = (uint)data.Length;
 			return 0;
+		}
+
+		// A local file's contents in chunks of at most chunk bytes; the HRESULT of the attempt.
+		internal int StreamFile (int index, int chunk, Action<byte[]> send)
+		{
+			var f = new FormatEtc (CF_FILECONTENTS, "FileContents", index, true, Tymed.TYMED_HGLOBAL, 1);
+			int hr = BeginEnumData (f);
+			if (hr != 0)
+				return hr;
+			try {
+				for (long left = f.size_; left > 0; left -= chunk) {
+					var n = (int)Math.Min (chunk, left);
+					var b = EnumNextData (n);
+					if (b == null)
+						return unchecked ((int)0x80004005);
+					send (b.Take (n).ToArray ());
+				}
+			} finally {
+				EndEnumData ();
+			}
+			return 0;
+		}
+
+		// The per-file errors of the last paste, as (message, HRESULT).
+		internal List<(string, int)> Errors ()
+		{
+			var list = new List<(string, int)> ();
+			BeginEnumErrors ();
+			while (EnumNextError (out var r) == 0 && r != null)
+				list.Add (((string)r.Fields [GetFieldIndex (ClipboardErrorSchema, "message")], (int)r.Fields [GetFieldIndex (ClipboardErrorSchema, "hresult")]));
+			EndEnumErrors ();
+			return list;
 		}
 	}
 }

@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
+using Proxy.Mono.Common.PrxDataObject;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Utility.PrxCom;
@@ -144,6 +145,7 @@ namespace Proxy.Mono.Host.PhServer
 		readonly object gate = new object ();
 		readonly Dictionary<GatewayConfig, GatewayLink.Result> links = new Dictionary<GatewayConfig, GatewayLink.Result> ();
 		readonly HashSet<GatewayConfig> attempted = new HashSet<GatewayConfig> ();
+		readonly List<Link> openLinks = new List<Link> ();
 		CancellationTokenSource cancel;
 
 		// Raised whenever a gateway's status changes.
@@ -239,6 +241,7 @@ namespace Proxy.Mono.Host.PhServer
 		async Task Serve (GatewayConfig gw, GatewayLink.Result r, CancellationToken token)
 		{
 			var link = new Link (gw, r.Stream) { Peer = r.Client.Client.LocalEndPoint?.ToString () };
+			lock (gate) openLinks.Add (link);
 			try {
 				link.Send ("host {0} {1}", Settings.Instance.WorkstationID, Settings.Instance.StationNameEvaluated.Replace (' ', '_'));
 				var reader = new StreamReader (r.Stream);
@@ -250,6 +253,8 @@ namespace Proxy.Mono.Host.PhServer
 				}
 			} catch (Exception) { }
 			link.Closed ();
+			lock (gate) openLinks.Remove (link);
+			if (link.ClipEvents) { link.ClipEvents = false; UpdateClipboardEvents (); }
 			r.Client.Dispose ();
 			if (token.IsCancellationRequested)
 				return;
@@ -271,6 +276,11 @@ namespace Proxy.Mono.Host.PhServer
 			TextWriter writer;
 			public void Send (string format, params object[] args) { try { Writer.WriteLine (format, args); } catch (Exception) { } }
 			public string Peer;
+			// The clipboard channel: whether local changes are told, the data object served or
+			// filled, and the peer's answers awaited.
+			public bool ClipEvents;
+			public Proxy.Mono.Transport.MsgServer.ClipboardMessageServer Clip;
+			public readonly Dictionary<(uint, int), TaskCompletionSource<byte[]>> Wants = new Dictionary<(uint, int), TaskCompletionSource<byte[]>> ();
 			// The session on this link, if one is open.
 			public ClientApplication Client;
 			public ActiveUserRecord User;
@@ -328,6 +338,49 @@ namespace Proxy.Mono.Host.PhServer
 				return true;
 			case "dh" when words.Length == 4:
 				return KeyExchange (link, words);
+			case "clip-events" when words.Length == 2:
+				link.ClipEvents = words [1] == "on";
+				UpdateClipboardEvents ();
+				return true;
+			case "clip-protocol":
+				var known = ClipboardServices.GetClipboardProtocol (out var protocol, out var port);
+				link.Send ("clip-protocol {0} {1}", known ? protocol.ToString () : "none", port);
+				return true;
+			case "clip-get":
+				var local = new Proxy.Mono.Transport.MsgServer.ClipboardMessageServer ();
+				ClipboardServices.CaptureLocalClipboard (local).Wait ();
+				link.Clip = local;
+				foreach (var f in local.DataObject.Formats)
+					link.Send ("clip-format {0} {1} {2} {3}", f.format_, Uri.EscapeDataString (f.name_.Length > 0 ? f.name_ : local.DataObject.FormatName (f.format_)), f.index_, f.size_);
+				link.Send ("clip-formats-end");
+				return true;
+			case "clip-data" when words.Length == 3: {
+				var f = link.Clip?.DataObject.GetCacheEntry (new FormatEtc (uint.Parse (words [1]), "", int.Parse (words [2]), true, Tymed.TYMED_HGLOBAL, 1));
+				link.Send ("clip-data {0} {1} {2}", words [1], words [2], f?.data_ == null ? "-" : Convert.ToBase64String (f.data_));
+				return true;
+			}
+			case "clip-file" when words.Length == 3 && link.Clip != null:
+				var index = int.Parse (words [1]);
+				var hr = link.Clip.DataObject.StreamFile (index, int.Parse (words [2]), b => link.Send ("clip-file-data {0} {1}", index, Convert.ToBase64String (b)));
+				link.Send ("clip-file-end {0} {1:X8}", index, hr);
+				return true;
+			case "clip-put":
+				var offered = words.Skip (1).Select (w => w.Split (':')).Select (w => new FormatEtc (uint.Parse (w [0]), Uri.UnescapeDataString (w [1]), int.Parse (w [2]), false, Tymed.TYMED_HGLOBAL, 1)).ToList ();
+				var remote = new Proxy.Mono.Transport.MsgServer.ClipboardMessageServer { PeerFormats = () => offered, PeerData = f => Want (link, f) };
+				link.Clip = remote;
+				Task.Run (async () => { await ClipboardServices.GetClientClipboard (remote); link.Send ("clip-put-done"); });
+				return true;
+			case "clip-give" when words.Length == 4:
+				TaskCompletionSource<byte[]> want;
+				lock (link.Wants)
+					if (link.Wants.Remove ((uint.Parse (words [1]), int.Parse (words [2])), out want))
+						want.TrySetResult (words [3] == "-" ? null : Convert.FromBase64String (words [3]));
+				return true;
+			case "clip-errors":
+				foreach (var (message, error) in link.Clip?.DataObject.Errors () ?? new List<(string, int)> ())
+					link.Send ("clip-error {0:X8} {1}", error, Uri.EscapeDataString (message));
+				link.Send ("clip-errors-end");
+				return true;
 			case "session" when words.Length >= 3:
 				OpenSession (link, words [1], words [2], words.Length > 3 && words [3] == "view");
 				return true;
@@ -402,6 +455,34 @@ namespace Proxy.Mono.Host.PhServer
 			}
 		}
 
+		// The peer's data for one of its formats, asked for when the Mac pastes.
+		static async Task<byte[]> Want (Link link, FormatEtc f)
+		{
+			var want = new TaskCompletionSource<byte[]> (TaskCreationOptions.RunContinuationsAsynchronously);
+			lock (link.Wants) link.Wants [(f.format_, f.index_)] = want;
+			link.Send ("clip-want {0} {1}", f.format_, f.index_);
+			return await Task.WhenAny (want.Task, Task.Delay (30000)) == want.Task ? want.Task.Result : null;
+		}
+
+		bool clipboardSubscribed;
+
+		// Local pasteboard changes are told to the links that asked for them.
+		void UpdateClipboardEvents ()
+		{
+			bool any;
+			lock (gate) {
+				any = openLinks.Any (l => l.ClipEvents);
+				if (!clipboardSubscribed) {
+					clipboardSubscribed = true;
+					ClipboardServices.ContentsChanged += () => {
+						foreach (var l in openLinks.ToArray ().Where (l => l.ClipEvents))
+							l.Send ("clip-changed");
+					};
+				}
+			}
+			ClipboardServices.EnableContentsChangedEvents (any);
+		}
+
 		public void ResendHostStatusToGateways ()
 		{
 			if (!Running) return;
@@ -422,7 +503,11 @@ namespace Proxy.Mono.Host.PhServer
 				Task.Run (() => EndSession (link));
 			}
 		}
-		public void SignalReverseConnection (string reference) { }
+		public void SignalReverseConnection (string reference)
+		{
+			foreach (var l in openLinks.ToArray ())
+				l.Send ("reverse {0}", reference);
+		}
 	}
 
 	public class ActiveUserRecord

@@ -2,6 +2,7 @@
 // frontmost window or the status menu (README lists the lines).
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using CoreGraphics;
 using Foundation;
@@ -165,11 +166,39 @@ namespace AppKit
 				NSWorkspace.SharedWorkspace.NotificationCenter.Deliver (command == "sleep" ? "NSWorkspaceWillSleepNotification" : command == "wake" ? "NSWorkspaceDidWakeNotification" : "NSWorkspaceScreensDidSleepNotification", null, null);
 				return true;
 			case "copy":
+			case "copy-type":
+			case "copy-file": {
+				// What a Mac app puts on the pasteboard: text in its plain-text flavours, text of
+				// one type, or a file's URL.
+				var item = new NSPasteboardItem ();
+				// "\n" in the line stands for a new line.
+				arg = arg.Replace ("\\n", "\n");
+				if (words.Length > 2)
+					words [2] = words [2].Replace ("\\n", "\n");
+				if (command == "copy") {
+					item.SetStringForType (arg, NSPasteboard.NSStringType);
+					item.SetStringForType (arg, "com.apple.traditional-mac-plain-text");
+				} else if (command == "copy-type" && words.Length > 2) {
+					item.SetStringForType (words [2], words [1]);
+				} else if (command == "copy-file" && (File.Exists (arg) || Directory.Exists (arg))) {
+					item.SetStringForType (new Uri (Path.GetFullPath (arg)).AbsoluteUri, "public.file-url");
+				} else {
+					return false;
+				}
 				NSPasteboard.GeneralPasteboard.ClearContents ();
-				NSPasteboard.GeneralPasteboard.SetStringForType (arg, NSPasteboard.NSStringType);
+				NSPasteboard.GeneralPasteboard.WriteObjects (new INSPasteboardWriting[] { item });
 				return true;
+			}
 			case "paste":
-				Console.WriteLine ("pasteboard: " + NSPasteboard.GeneralPasteboard.GetStringForType (NSPasteboard.NSStringType));
+				foreach (var item in NSPasteboard.GeneralPasteboard.PasteboardItems) {
+					if (item.Types.Contains ("public.file-url")) {
+						var url = item.GetStringForType ("public.file-url");
+						if (url != null)
+							Console.WriteLine ("pasteboard file: " + url);
+					} else {
+						Console.WriteLine ("pasteboard: " + item.GetStringForType (NSPasteboard.NSStringType));
+					}
+				}
 				return true;
 			case "wait":
 				MainLoop.RunUntil (DateTime.UtcNow.AddSeconds (double.Parse (arg, CultureInfo.InvariantCulture)));

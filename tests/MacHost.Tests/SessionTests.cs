@@ -22,6 +22,13 @@ namespace MacHost.Tests
 		}
 
 		public void Type (params string[] lines) { foreach (var l in lines) AppProcess.Send (Input, l); }
+		int syncs;
+		// Types the lines and waits until the copy has handled them.
+		public void Do (params string[] lines)
+		{
+			Type (lines.Concat (new[] { "print menu" }).ToArray ());
+			WaitFor ("  menu Quit", ++syncs);
+		}
 		public string WaitFor (string text, int count = 1) => AppProcess.WaitFor (Output, text, count);
 		public string Shown => System.IO.File.ReadAllText (Output);
 		public void Open (string user = "alice") => Peer.Send ($"session {user} RemoteControl");

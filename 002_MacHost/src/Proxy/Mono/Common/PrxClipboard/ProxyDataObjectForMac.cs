@@ -485,7 +485,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 					if (PathAccumulator.Length > 0) {
 						PathAccumulator += "\\";
 					}
-					PathAccumulator += fi.Directory.Name;
+					PathAccumulator += fi.Name;
 
 					var entries = Directory.EnumerateFileSystemEntries(Name);
 					foreach (string s in entries) {
