@@ -82,6 +82,40 @@ namespace MacHost.Tests
 		}
 
 		[Fact]
+		public void AFailingPathToAGatewayThatWorksElsewhereIsNotListed ()
+		{
+			var guid = Guid.NewGuid ();
+			var one = new LoopbackGateway ("GW", guid);
+			var other = new LoopbackGateway ("GW", guid);
+			int port = one.Port;
+			using (var app = new AppProcess ()) {
+				app.WriteConfig ("show_bug_panel=True", $"gateways=TCP,{port},127.0.0.1;TCP,{other.Port},localhost");
+				var (input, output) = app.Open ("-a", AppProcess.Bundle, "-n", "--args", "-debug");
+				one.WaitFor ("host ");
+				other.WaitFor ("host ");
+				// Both paths break; with the error window open, one comes back on system wake.
+				one.Dispose ();
+				other.Dispose ();
+				AppProcess.WaitFor (output, "status: host-error.png");
+				AppProcess.Send (input, "wait 1.5");
+				AppProcess.Send (input, "click btnAlert");
+				AppProcess.Send (input, "print");
+				AppProcess.WaitFor (output, "txtErrorNumbering: Error 1 of 2");
+				using (var back = new LoopbackGateway ("GW", guid, port: port)) {
+					AppProcess.Send (input, "wake");
+					back.WaitFor ("host ");
+					AppProcess.Send (input, "wait 1");
+					AppProcess.Send (input, "print");
+					var shown = AppProcess.WaitFor (output, "window: Gateway Errors", 2);
+					Assert.Contains ("txtErrorMessage: No errors.", shown.Substring (shown.LastIndexOf ("window: Gateway Errors")));
+					AppProcess.Send (input, "close");
+					AppProcess.Send (input, "quit");
+					AppProcess.WaitFor (output, "app: terminated");
+				}
+			}
+		}
+
+		[Fact]
 		public void AcceptingTheCertificateRetriesAndClosesTheErrors ()
 		{
 			using (var gw = new LoopbackGateway (tls: true))

@@ -18,7 +18,7 @@ namespace MacHost.Tests
 	/// </summary>
 	public sealed class LoopbackGateway : IDisposable
 	{
-		readonly TcpListener listener = new TcpListener (IPAddress.Loopback, 0);
+		readonly TcpListener listener;
 		readonly X509Certificate2 certificate;
 		readonly List<string> received = new List<string> ();
 		readonly List<TcpClient> clients = new List<TcpClient> ();
@@ -26,8 +26,9 @@ namespace MacHost.Tests
 		public readonly string Name;
 		public readonly Guid Guid;
 
-		public LoopbackGateway (string name = "GW1", Guid? guid = null, bool tls = false)
+		public LoopbackGateway (string name = "GW1", Guid? guid = null, bool tls = false, int port = 0)
 		{
+			listener = new TcpListener (IPAddress.Loopback, port);
 			Name = name;
 			Guid = guid ?? Guid.NewGuid ();
 			if (tls)
