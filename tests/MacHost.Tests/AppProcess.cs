@@ -57,8 +57,9 @@ namespace MacHost.Tests
 			using (var p = Process.Start (psi)) {
 				var line = p.StandardOutput.ReadToEnd ();
 				p.WaitForExit ();
-				var m = System.Text.RegularExpressions.Regex.Match (line, @"input (\S+), output (\S+)\)");
-				return (m.Groups [1].Value, m.Groups [2].Value);
+				var m = System.Text.RegularExpressions.Regex.Match (line, @"pid (\d+), input (\S+), output (\S+)\)");
+				opened.Add (int.Parse (m.Groups [1].Value));
+				return (m.Groups [2].Value, m.Groups [3].Value);
 			}
 		}
 
@@ -116,8 +117,13 @@ namespace MacHost.Tests
 			return Stdout;
 		}
 
+		readonly System.Collections.Generic.List<int> opened = new System.Collections.Generic.List<int> ();
+
 		public void Dispose ()
 		{
+			// A copy that a failed test left running is ended.
+			foreach (var pid in opened)
+				try { using (var p = Process.GetProcessById (pid)) if (!p.HasExited) p.Kill (); } catch (ArgumentException) { } catch (InvalidOperationException) { }
 			try { Directory.Delete (Home, true); } catch (IOException) { }
 		}
 	}

@@ -19,7 +19,7 @@ namespace MacHost.Tests
 			var p = Big (P);
 			var a = new BigInteger (RandomNumberGenerator.GetBytes (32), isUnsigned: true);
 			var A = BigInteger.ModPow (2, a, p);
-			string line = $"dh {P} 02 {A.ToString ("X").TrimStart ('0')}";
+			string line = $"dh {P} 02 {Convert.ToHexString (A.ToByteArray (isUnsigned: true, isBigEndian: true))}";
 			return (line, hostPublic => {
 				var secret = BigInteger.ModPow (Big (hostPublic), a, p).ToByteArray (isUnsigned: true, isBigEndian: true);
 				secret = new byte[256 - secret.Length].Concat (secret).ToArray ();
