@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -76,7 +75,7 @@ namespace MacHost
 					Settings.Instance.Load (ParseSettings (document));
 				else
 					Settings.Instance.LoadSaved ();
-			} catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is FormatException || e is IOException) {
+			} catch (Exception e) {
 				Log.WriteError (TraceLibrary, "Initialize Failed to load settings: {0}", e.Message);
 				throw new FailedLoadSettingsException (string.Format ("Failed to load the host settings: {0}", e.Message));
 			}
