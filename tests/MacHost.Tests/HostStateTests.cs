@@ -132,6 +132,36 @@ namespace MacHost.Tests
 		}
 
 		[Fact]
+		public void AGatewayCanStopTheHost ()
+		{
+			using (var gw = new LoopbackGateway ())
+			using (var app = new AppProcess ()) {
+				app.WriteConfig ($"gateways=TCP,{gw.Port},127.0.0.1");
+				var (input, output) = app.Open ("-a", AppProcess.Bundle, "-n", "--args", "-debug");
+				gw.WaitFor ("host ");
+				gw.Send ("stop");
+				Assert.DoesNotContain ("alert:", AppProcess.WaitFor (output, "app: terminated"));
+			}
+		}
+
+		[Fact]
+		public void AsleepScreenIsWokenForASession ()
+		{
+			using (var s = new Session ()) {
+				s.Do ("screensleep");
+				s.Open ();
+				s.Peer.Send ("start");
+				s.WaitFor ("prxcap: screen woken");
+				s.Peer.Send ("end");
+				s.Do ("wake");
+				s.Open ("bob");
+				s.Peer.Send ("start");
+				s.Peer.WaitFor ("start-sequence", 2);
+				Assert.Single (s.Shown.Split ('\n'), l => l == "prxcap: screen woken");
+			}
+		}
+
+		[Fact]
 		public void SystemSleepSuspendsAndWakeResumes ()
 		{
 			using (var gw = new LoopbackGateway ())
