@@ -55,6 +55,7 @@ namespace MacHost.Tests
 				Assert.Contains ("txtStationSpecifier: 127.0.0.1\n  txtTestingLabel: Testing connection to Gateway... [hidden]", output);
 				Assert.Contains ($"GatewayConnected.png | 127.0.0.1 | SSL on {gw.Port} | 0x0", output);
 				Assert.Contains ("btnAcceptThis: Accept connections when the current certificate is presented [on]", output);
+				Assert.Contains ("segGateway: Add Remove Up Down Edit View View Error", output);
 				Assert.Contains ($"gateways=SSL,{gw.Port},127.0.0.1,1,ACCEPT_THIS", Config (app));
 			}
 		}
@@ -90,6 +91,8 @@ namespace MacHost.Tests
 				Assert.Contains ("tblGateways: 3 rows, row 1 selected\n    GatewayConnected.png | 127.0.0.1 | TCP on " + gw.Port, tables [0]);
 				Assert.Contains ("| 127.0.0.3 | TCP on 2 |", tables [0].Split ('\n') [tables [0].Split ('\n').ToList ().FindIndex (l => l.Contains ("tblGateways")) + 2]);
 				Assert.Contains ("alert: Do you really want to delete Gateway: 127.0.0.3?", output);
+				// View Error needs a certificate error on the selected row.
+				Assert.Contains ("segGateway: Add Remove Up Down Edit View (View Error)", tables [0]);
 				Assert.Contains ("window: Gateway Settings", output);
 				Assert.Contains ("Protocol | TCP on " + gw.Port + "\n", output);
 				Assert.Contains ("Display Name | GW1\n", output);
