@@ -143,7 +143,6 @@ namespace Proxy.Mono.Host.PhServer
 	{
 		public static Server Instance { get; } = new Server ();
 		readonly object gate = new object ();
-		readonly Dictionary<GatewayConfig, GatewayLink.Result> links = new Dictionary<GatewayConfig, GatewayLink.Result> ();
 		readonly HashSet<GatewayConfig> attempted = new HashSet<GatewayConfig> ();
 		readonly List<Link> openLinks = new List<Link> ();
 		CancellationTokenSource cancel;
@@ -174,10 +173,8 @@ namespace Proxy.Mono.Host.PhServer
 			CancellationToken token;
 			lock (gate) {
 				token = cancel.Token;
-				foreach (var gone in links.Keys.Where (g => !configs.Contains (g)).ToList ()) {
-					links [gone].Client?.Dispose ();
-					links.Remove (gone);
-				}
+				foreach (var gone in openLinks.Where (l => !configs.Contains (l.Gateway)).ToList ())
+					gone.Tcp.Dispose ();
 			}
 			foreach (var gw in configs.Where (g => attempted.Add (g)))
 				Task.Run (() => ConnectGateway (gw, token));
@@ -205,8 +202,7 @@ namespace Proxy.Mono.Host.PhServer
 		{
 			lock (gate) {
 				cancel?.Cancel ();
-				foreach (var l in links.Values) l.Client?.Dispose ();
-				links.Clear ();
+				foreach (var l in openLinks.ToList ()) l.Tcp.Dispose ();
 				attempted.Clear ();
 			}
 			foreach (var gw in Settings.Instance.GatewayConfigs)
@@ -220,7 +216,6 @@ namespace Proxy.Mono.Host.PhServer
 			gw.LastUpdate = DateTime.Now;
 			var r = await GatewayLink.Connect (gw.Protocol, gw.Port, gw.StationSpecifier, gw.CertError, StatRpt.Instance.Report, token);
 			if (token.IsCancellationRequested) { r.Client?.Dispose (); return; }
-			lock (gate) links [gw] = r;
 			gw.Address = r.Address;
 			gw.LastStatus = r.HResult;
 			gw.LastUpdate = DateTime.Now;
@@ -240,7 +235,7 @@ namespace Proxy.Mono.Host.PhServer
 		// Serves the gateway's lines until it closes the link (README: the gateway link).
 		async Task Serve (GatewayConfig gw, GatewayLink.Result r, CancellationToken token)
 		{
-			var link = new Link (gw, r.Stream) { Peer = r.Client.Client.LocalEndPoint?.ToString () };
+			var link = new Link (gw, r.Stream) { Tcp = r.Client, Peer = r.Client.Client.LocalEndPoint?.ToString () };
 			lock (gate) openLinks.Add (link);
 			try {
 				link.Send ("host {0} {1}", Settings.Instance.WorkstationID, Settings.Instance.StationNameEvaluated.Replace (' ', '_'));
@@ -275,6 +270,7 @@ namespace Proxy.Mono.Host.PhServer
 			public TextWriter Writer => writer ?? (writer = TextWriter.Synchronized (new StreamWriter (stream) { AutoFlush = true, NewLine = "\n" }));
 			TextWriter writer;
 			public void Send (string format, params object[] args) { try { Writer.WriteLine (format, args); } catch (Exception) { } }
+			public TcpClient Tcp;
 			public string Peer;
 			// The clipboard channel: whether local changes are told, the data object served or
 			// filled, and the peer's answers awaited.
@@ -287,8 +283,6 @@ namespace Proxy.Mono.Host.PhServer
 			public void Closed () => Instance.EndSession (this);
 		}
 
-		readonly List<Link> sessions = new List<Link> ();
-
 		// Opens a remote-control session for a user on this link; the host makes its application.
 		void OpenSession (Link link, string user, string application, bool viewOnly)
 		{
@@ -298,7 +292,6 @@ namespace Proxy.Mono.Host.PhServer
 			client.CurrentConnection.Peer.DisplayName = link.Gateway.Name;
 			link.Client = client;
 			link.User = new ActiveUserRecord { AuthenticatedName = user, ActiveServices = viewOnly ? 1 : 2, Address = link.Peer, Gateway = link.Gateway.Name };
-			lock (sessions) sessions.Add (link);
 			ActiveUsers.Instance.Add (link.User);
 			var app = ApplicationFactory?.Invoke (client);
 			link.Send ("session {0}", app?.Id);
@@ -308,10 +301,9 @@ namespace Proxy.Mono.Host.PhServer
 		void EndSession (Link link)
 		{
 			ClientApplication client;
-			lock (sessions) {
+			lock (gate) {
 				client = link.Client;
 				link.Client = null;
-				sessions.Remove (link);
 			}
 			if (client == null)
 				return;
@@ -497,7 +489,7 @@ namespace Proxy.Mono.Host.PhServer
 		public void TerminateConnection (int reason)
 		{
 			Link[] open;
-			lock (sessions) open = sessions.ToArray ();
+			lock (gate) open = openLinks.Where (l => l.Client != null).ToArray ();
 			foreach (var link in open) {
 				link.Send ("terminated {0:X8}", reason);
 				Task.Run (() => EndSession (link));

@@ -143,6 +143,16 @@ namespace AppKit
 			return (sender as NSTextField)?.Edit (theAction.Name) ?? false;
 		}
 
+		// What a click on a control or cell does: its Activated handlers, else its action sent to
+		// its target.
+		internal void Click (EventHandler activated, Selector action, NSObject target, NSObject sender)
+		{
+			if (activated != null)
+				activated (sender, EventArgs.Empty);
+			else if (action != null)
+				SendAction (action, target, sender);
+		}
+
 		internal NSWindow FrontWindow => modals.Count > 0 ? modals.Peek ().Window : Windows.LastOrDefault (w => w.IsVisible);
 
 		internal void Ordered (NSWindow w)
@@ -267,14 +277,7 @@ namespace AppKit
 		}
 		public event EventHandler Activated;
 
-		// What a click does: the Activated handlers, else the action sent to the target.
-		internal void SendAction ()
-		{
-			if (Activated != null)
-				Activated (this, EventArgs.Empty);
-			else if (Action != null)
-				NSApplication.SharedApplication.SendAction (Action, Target, this);
-		}
+		internal void SendAction () => NSApplication.SharedApplication.Click (Activated, Action, Target, this);
 	}
 
 	public class NSTextField : NSControl
@@ -364,13 +367,7 @@ namespace AppKit
 		public event EventHandler Activated;
 		internal Selector Action;
 		internal NSObject Target;
-		internal void SendAction ()
-		{
-			if (Activated != null)
-				Activated (this, EventArgs.Empty);
-			else if (Action != null)
-				NSApplication.SharedApplication.SendAction (Action, Target, this);
-		}
+		internal void SendAction () => NSApplication.SharedApplication.Click (Activated, Action, Target, this);
 	}
 
 	public class NSButtonCell : NSActionCell
