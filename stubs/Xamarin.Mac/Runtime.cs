@@ -181,18 +181,16 @@ namespace Foundation
 		{
 			int gen;
 			lock (lines) { lines.Clear (); Ended = false; Available.Reset (); gen = ++generation; }
-			// A copy started by `open` reads its lines from the FIFO named here, reopened after each
-			// writer, so its input never ends.
+			// A copy started by `open` reads its lines from the FIFO named here. It is opened for
+			// writing too, so its input never ends and no writer's lines are lost between writers.
 			var fifo = Environment.GetEnvironmentVariable ("MACHOST_INPUT");
 			var input = Console.In;
 			reader = new Thread (() => {
 				string line;
 				try {
-					do {
-						using (var r = fifo == null ? input : new System.IO.StreamReader (fifo))
-							while ((line = r.ReadLine ()) != null)
-								lock (lines) { if (gen != generation) return; lines.Enqueue (line); Available.Set (); }
-					} while (fifo != null);
+					using (var r = fifo == null ? input : new System.IO.StreamReader (new System.IO.FileStream (fifo, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite)))
+						while ((line = r.ReadLine ()) != null)
+							lock (lines) { if (gen != generation) return; lines.Enqueue (line); Available.Set (); }
 				} catch (Exception) { }
 				lock (lines) { if (gen != generation) return; Ended = true; Available.Set (); }
 			}) { IsBackground = true, Name = "stdin" };
