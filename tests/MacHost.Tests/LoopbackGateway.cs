@@ -29,6 +29,8 @@ namespace MacHost.Tests
 		public LoopbackGateway (string name = "GW1", Guid? guid = null, bool tls = false, int port = 0)
 		{
 			listener = new TcpListener (IPAddress.Loopback, port);
+			// A gateway coming back on its old port may find it still in TIME_WAIT.
+			listener.Server.SetSocketOption (SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			Name = name;
 			Guid = guid ?? Guid.NewGuid ();
 			if (tls)
