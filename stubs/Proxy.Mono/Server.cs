@@ -76,6 +76,9 @@ namespace Proxy.Mono.Host.PhServer
 			if (port == 0) port = StandardPort (protocol);
 			try {
 				progress (ReportingModuleEventCode.Stat_Rpt_Resolve_Gw, station);
+				// An empty station is a name that cannot be resolved, not this machine.
+				if (host.Length == 0)
+					throw new SocketException ((int)SocketError.HostNotFound);
 				var addresses = await Dns.GetHostAddressesAsync (host, cancel);
 				var address = addresses.FirstOrDefault (a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses.First ();
 				r.Address = address + ":" + port;
@@ -188,11 +191,18 @@ namespace Proxy.Mono.Host.PhServer
 			Disconnect ();
 		}
 
+		// Reaches each gateway that has no open link: all of them at the start and after a suspend.
 		void Connect ()
 		{
 			CancellationToken token;
-			lock (gate) { cancel = new CancellationTokenSource (); token = cancel.Token; }
-			foreach (var gw in Settings.Instance.GatewayConfigs) {
+			GatewayConfig[] linked;
+			lock (gate) {
+				if (cancel == null || cancel.IsCancellationRequested)
+					cancel = new CancellationTokenSource ();
+				token = cancel.Token;
+				linked = openLinks.Select (l => l.Gateway).ToArray ();
+			}
+			foreach (var gw in Settings.Instance.GatewayConfigs.Except (linked)) {
 				attempted.Add (gw);
 				Task.Run (() => ConnectGateway (gw, token));
 			}
@@ -202,7 +212,8 @@ namespace Proxy.Mono.Host.PhServer
 		{
 			lock (gate) {
 				cancel?.Cancel ();
-				foreach (var l in openLinks.ToList ()) l.Tcp.Dispose ();
+				foreach (var l in openLinks) l.Tcp.Dispose ();
+				openLinks.Clear ();
 				attempted.Clear ();
 			}
 			foreach (var gw in Settings.Instance.GatewayConfigs)
@@ -248,10 +259,15 @@ namespace Proxy.Mono.Host.PhServer
 				}
 			} catch (Exception) { }
 			link.Closed ();
-			lock (gate) openLinks.Remove (link);
+			bool othersUp;
+			lock (gate) {
+				openLinks.Remove (link);
+				othersUp = openLinks.Any (l => l.Gateway == gw);
+			}
 			if (link.ClipEvents) { link.ClipEvents = false; UpdateClipboardEvents (); }
 			r.Client.Dispose ();
-			if (token.IsCancellationRequested)
+			// Only the gateway's last link ending marks it.
+			if (token.IsCancellationRequested || othersUp)
 				return;
 			gw.IsConnectionActive = false;
 			gw.LastStatus = HRESULT.E_FAIL;
@@ -328,7 +344,7 @@ namespace Proxy.Mono.Host.PhServer
 			case "stop":
 				StopRequested?.Invoke (this, EventArgs.Empty);
 				return true;
-			case "dh" when words.Length == 4:
+			case "dh":
 				return KeyExchange (link, words);
 			case "clip-events" when words.Length == 2:
 				link.ClipEvents = words [1] == "on";
@@ -431,6 +447,8 @@ namespace Proxy.Mono.Host.PhServer
 			var factory = Proxy.Mono.Transport.Security.DiffieHellmanProvider.Factory;
 			try {
 				byte[] Hex (string w) => w == "-" ? new byte[0] : Convert.FromHexString (w);
+				if (words.Length != 4)
+					throw new FormatException ("Expected p, g and a public key.");
 				using (var dh = factory.Create ()) {
 					if (!dh.Init (Hex (words [1]), Hex (words [2]), 256))
 						throw new InvalidOperationException ("Bad Diffie-Hellman parameters.");

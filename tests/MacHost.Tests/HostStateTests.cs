@@ -36,8 +36,8 @@ namespace MacHost.Tests
 				Assert.Equal ("status: host-loading.png\nstatus: host-idle.png", Lines (output, "status:"));
 				gw.WaitFor ("host ");
 
-				// Every gateway fails: error.
-				app.WriteConfig ($"gateways=TCP,{ClosedPort ()},127.0.0.1;TCP,{ClosedPort ()},127.0.0.2");
+				// Every gateway fails: error. An empty station is not this machine.
+				app.WriteConfig ($"gateways=TCP,{ClosedPort ()},127.0.0.1;TCP,{gw.Port},");
 				output = app.Run ("-debug", "wait 2", "quit");
 				Assert.Equal ("status: host-loading.png\nstatus: host-error.png", Lines (output, "status:"));
 			}
@@ -167,10 +167,11 @@ namespace MacHost.Tests
 			using (var gw = new LoopbackGateway ())
 			using (var app = new AppProcess ()) {
 				app.WriteConfig ($"gateways=TCP,{gw.Port},127.0.0.1");
-				app.Run ("-debug", "wait 1", "screensleep", "wait 1", "sleep", "wait 1", "wake", "wait 1", "quit");
+				var output = app.Run ("-debug", "wait 1", "screensleep", "wait 1", "wake", "wait 1", "sleep", "wait 1", "wake", "wait 1", "quit");
 				var received = gw.WaitFor ("host ", 2);
-				// Display sleep leaves the link; system sleep closes it and wake opens it again.
+				// Display sleep leaves the link and its wake keeps it; system sleep closes it and wake opens it again.
 				Assert.Equal (2, gw.Connections);
+				Assert.DoesNotContain ("host-error", output);
 				Assert.Contains ("(closed)", received);
 			}
 		}

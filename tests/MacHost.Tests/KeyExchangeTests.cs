@@ -52,13 +52,17 @@ namespace MacHost.Tests
 		{
 			using (var bad = new LoopbackGateway ("BAD"))
 			using (var good = new LoopbackGateway ("GOOD"))
+			using (var shortOffer = new LoopbackGateway ("SHORT"))
 			using (var app = new AppProcess ()) {
-				app.WriteConfig ($"gateways=TCP,{bad.Port},127.0.0.1;TCP,{good.Port},127.0.0.1");
+				app.WriteConfig ($"gateways=TCP,{bad.Port},127.0.0.1;TCP,{good.Port},127.0.0.1;TCP,{shortOffer.Port},127.0.0.1");
 				var (input, output) = app.Open ("-a", AppProcess.Bundle, "-n", "--args", "-debug");
 				bad.WaitFor ("host ");
 				good.WaitFor ("host ");
+				shortOffer.WaitFor ("host ");
 				bad.Send ($"dh {P} 02 -");
+				shortOffer.Send ($"dh {P} 02");
 				Assert.Contains ("dh-error Cannot get the premaster secret.\n(closed)", bad.WaitFor ("(closed)"));
+				Assert.Contains ("dh-error Expected p, g and a public key.\n(closed)", shortOffer.WaitFor ("(closed)"));
 				Assert.Contains ("Key exchange with gateway 127.0.0.1 failed: Cannot get the premaster secret.", app.Log);
 				var (line, fingerprint) = PeerSide ();
 				good.Send (line);
