@@ -44,12 +44,17 @@ namespace MacHost {
 
 		/// <summary>
 		/// Takes the typed values; a changed gateway is tested before the dialog closes, an
-		/// unchanged one closes at once.
+		/// unchanged one closes at once. A port that is not a number keeps the dialog open.
 		/// </summary>
 		void HandleOk (object sender, EventArgs e)
 		{
 			string port = comboPort.StringValue.Trim ();
-			Port = port == (string)StandardPort || port.Length == 0 ? 0 : int.Parse (port);
+			int number = 0;
+			if (port != (string)StandardPort && port.Length > 0 && (!int.TryParse (port, System.Globalization.NumberStyles.None, null, out number) || number > 65535)) {
+				HostSettingsController.Alert (this.Window, "'Port' is not valid: it must be a whole number from 0 to 65535.");
+				return;
+			}
+			Port = number;
 			Protocol = comboProtocol.StringValue;
 			StationSpecifier = txtStationSpecifier.StringValue.Trim ();
 

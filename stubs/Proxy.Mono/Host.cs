@@ -270,8 +270,10 @@ namespace Proxy.Mono.Host.PhSettings
 						if (p.Length < 3 || !int.TryParse (p [1], out var port))
 							throw new FormatException ("Bad gateway: " + g);
 						var cfg = new GatewayConfig { Protocol = p [0], Port = port, StationSpecifier = p [2], ControlMode = p.Length > 3 ? int.Parse (p [3], CultureInfo.InvariantCulture) : 1 };
+						// The certificate decided on: the action, then the error, thumbprint and name.
 						if (p.Length > 4 && Enum.TryParse<CertErrorAction> (p [4], out var action))
-							cfg.CertError = new ProxyCertError (0, null) { Action = action };
+							cfg.CertError = new ProxyCertError (p.Length > 5 ? int.Parse (p [5], NumberStyles.HexNumber) : 0,
+								p.Length > 7 && p [6].Length > 0 ? new ProxyCertificate (Uri.UnescapeDataString (p [7]), p [6]) : null) { Action = action };
 						GatewayConfigs.Items.Add (cfg);
 					}
 				}
@@ -305,13 +307,16 @@ namespace Proxy.Mono.Host.PhSettings
 			Load (doc);
 		}
 
+		static string CertFields (ProxyCertError e)
+			=> e == null ? "" : string.Join (",", e.Action, e.Error.ToString ("X8"), e.Cert?.Thumbprint ?? "", Uri.EscapeDataString (e.Cert?.Name ?? ""));
+
 		public void SaveSettings ()
 		{
 			var handler = Global.Handler;
 			if (handler == null)
 				return;
 			lock (values) foreach (var kv in values) handler.SetValue (kv.Key, kv.Value);
-			handler.SetValue ("gateways", string.Join (";", GatewayConfigs.Select (g => string.Join (",", g.Protocol, g.Port, g.StationSpecifier, g.ControlMode, g.CertError?.Action.ToString () ?? "")))); 
+			handler.SetValue ("gateways", string.Join (";", GatewayConfigs.Select (g => string.Join (",", g.Protocol, g.Port, g.StationSpecifier, g.ControlMode, CertFields (g.CertError)))));
 			lock (tags) handler.SetValue ("tags", string.Join (";", tags.Select (kv => Uri.EscapeDataString (kv.Key) + "=" + Uri.EscapeDataString (kv.Value))));
 			var custom = UserModeProfiles.ByKey ("0");
 			handler.SetValue ("profile_0", string.Join (",", custom.ImageQuality, custom.CaptureFrequency, custom.BandwidthLimit));

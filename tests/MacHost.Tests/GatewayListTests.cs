@@ -56,7 +56,29 @@ namespace MacHost.Tests
 				Assert.Contains ($"GatewayConnected.png | 127.0.0.1 | SSL on {gw.Port} | 0x0", output);
 				Assert.Contains ("btnAcceptThis: Accept connections when the current certificate is presented [on]", output);
 				Assert.Contains ("segGateway: Add Remove Up Down Edit View View Error", output);
-				Assert.Contains ($"gateways=SSL,{gw.Port},127.0.0.1,1,ACCEPT_THIS", Config (app));
+				Assert.Contains ($"gateways=SSL,{gw.Port},127.0.0.1,1,ACCEPT_THIS,800B010F,", Config (app));
+
+				// After a restart the accepted certificate is still accepted, another one is not.
+				output = Run (app, new[] { "wait 2" });
+				Assert.Contains ($"GatewayConnected.png | 127.0.0.1 | SSL on {gw.Port} | 0x0", output);
+				int port = gw.Port;
+				gw.Dispose ();
+				using (var other = new LoopbackGateway (tls: true, port: port)) {
+					output = Run (app, new[] { "wait 2" });
+					Assert.Contains ($"| 127.0.0.1 | SSL on {port} | Error: 0x800B010F", output);
+				}
+			}
+		}
+
+		[Fact]
+		public void APortThatIsNotANumberKeepsTheDialog ()
+		{
+			using (var app = new AppProcess ()) {
+				var output = Run (app, new[] { "pick segGateway 0", "type txtStationSpecifier 127.0.0.1", "type comboPort 80a", "click btnOk", "OK", "type comboPort 65536", "click btnOk", "OK", "print Gateway", "click btnCancel" });
+				Assert.Equal (2, output.Split ('\n').Count (l => l == "alert: 'Port' is not valid: it must be a whole number from 0 to 65535."));
+				Assert.Contains ("comboPort: 65536\n", output);
+				Assert.Contains ("txtTestingLabel: Testing connection to Gateway... [hidden]", output);
+				Assert.Contains ("tblGateways: 0 rows", output);
 			}
 		}
 
