@@ -141,12 +141,15 @@ namespace Proxy.Mono.Common.PrxDataObject
 
 		public void DelayRenderData (FormatEtc fmtetc) { lock (formats_) formats_.Add (fmtetc); }
 
+		// A format delayed before keeps its entry and the size given there (a file's, not its path's).
 		public void CacheData (FormatEtc fmtetc, byte[] data)
 		{
-			var e = GetCacheEntry (fmtetc) ?? fmtetc;
-			if (e == fmtetc) DelayRenderData (fmtetc);
+			var e = GetCacheEntry (fmtetc);
+			if (e == null) {
+				DelayRenderData (e = fmtetc);
+				e.size_ = (uint)(data?.Length ?? 0);
+			}
 			e.data_ = data;
-			e.size_ = (uint)(data?.Length ?? 0);
 		}
 
 		public FormatEtc GetCacheEntry (FormatEtc key)

@@ -323,8 +323,11 @@ namespace Proxy.Mono.Host.PhServer
 			}
 			if (client == null)
 				return;
-			client.RaiseDisconnected ();
-			ActiveUsers.Instance.Remove (link.User);
+			try {
+				client.RaiseDisconnected ();
+			} finally {
+				ActiveUsers.Instance.Remove (link.User);
+			}
 		}
 
 		static WireProtocolViewerEnteredJointArgs Viewer<T> (string[] w) where T : WireProtocolViewerEnteredJointArgs, new ()

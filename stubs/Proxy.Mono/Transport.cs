@@ -150,13 +150,15 @@ namespace Proxy.Mono.Transport.PrxNetClient
 
 		bool closed;
 
-		// Nothing reaches the peer once the channel is closed.
+		// Nothing reaches the peer once the channel is closed, or once its link is gone.
 		void Send (string line, params object[] args)
 		{
 			lock (peer) {
 				if (closed) return;
-				peer.WriteLine (args.Length == 0 ? line : string.Format (line, args));
-				peer.Flush ();
+				try {
+					peer.WriteLine (args.Length == 0 ? line : string.Format (line, args));
+					peer.Flush ();
+				} catch (Exception) { }
 			}
 		}
 

@@ -53,6 +53,8 @@ namespace MacHost.Tests
 				File.WriteAllText (Path.Combine (docs, "c.txt"), "c");
 				s.Do ("copy-file " + docs);
 				var formats = Formats (s, 1);
+				// Each format once, a file's contents with the file's size.
+				Assert.Equal (4, formats.Length);
 				Assert.Contains ("clip-format 49156 FileGroupDescriptorW -1 1188", formats);
 				// DROPFILES: a 20-byte header, then the UTF-16 names, each ended by a null, and one more null.
 				Assert.Contains ("clip-format 15 FileDrop -1 70", formats);
@@ -69,6 +71,7 @@ namespace MacHost.Tests
 				Assert.Equal (names.Select (n => n.cFileName), drop.names);
 
 				int index = Array.IndexOf (names, b);
+				Assert.Contains ($"clip-format 49157 FileContents {index} 10", formats);
 				s.Peer.Send ($"clip-file {index} 4");
 				var got = s.Peer.WaitFor ($"clip-file-end {index} 00000000");
 				var chunks = got.Split ('\n').Where (l => l.StartsWith ($"clip-file-data {index} ")).Select (l => Encoding.ASCII.GetString (Convert.FromBase64String (l.Split (' ') [2]))).ToArray ();
@@ -112,8 +115,8 @@ namespace MacHost.Tests
 				s.Peer.Send ("clip-give 49157 0 " + Convert.ToBase64String (Encoding.ASCII.GetBytes ("xxx")));
 				s.Peer.WaitFor ("clip-want 49157 1");
 				s.Peer.Send ("clip-give 49157 1 " + Convert.ToBase64String (Encoding.ASCII.GetBytes ("yy")));
-				var shown = s.WaitFor ("pasteboard file: ");
-				System.Threading.Thread.Sleep (300);
+				var shown = s.WaitFor ("alert info: ../../evil.txt\r\nAccess is denied");
+				s.Type ("OK");
 				// The top-level entry is pasted once, for both files.
 				Assert.Single (s.Shown.Split ('\n'), l => l.StartsWith ("pasteboard file: "));
 				Assert.Contains ("pasteboard file: " + new Uri (Path.Combine (s.App.Home, "pdocs")).AbsoluteUri, shown);
@@ -123,6 +126,18 @@ namespace MacHost.Tests
 
 				s.Peer.Send ("clip-errors");
 				Assert.Contains ("clip-error 80070005 ..%2F..%2Fevil.txt\nclip-errors-end", s.Peer.WaitFor ("clip-errors-end"));
+
+				// Pasted again, a file holds just the new contents.
+				s.Peer.Send ("clip-put 49156:FileGroupDescriptorW:-1 49157:FileContents:0");
+				s.Peer.WaitFor ("clip-put-done", 2);
+				s.Type ("paste");
+				s.Peer.WaitFor ("clip-want 49156 -1", 2);
+				s.Peer.Send ("clip-give 49156 -1 " + Convert.ToBase64String (Descriptors (("pdocs\\x.txt", 1, when))));
+				s.Peer.WaitFor ("clip-want 49157 0", 2);
+				s.Peer.Send ("clip-give 49157 0 " + Convert.ToBase64String (Encoding.ASCII.GetBytes ("z")));
+				s.WaitFor ("pasteboard file: ", 2);
+				Assert.Equal ("z", File.ReadAllText (Path.Combine (s.App.Home, "pdocs/x.txt")));
+				Assert.Single (s.Shown.Split ('\n'), l => l == "alert: Clipboard Errors");
 			}
 		}
 

@@ -69,6 +69,21 @@ namespace MacHost.Tests
 		}
 
 		[Fact]
+		public void SessionEndsWhenTheHostDropsTheLink ()
+		{
+			using (var s = new Session ()) {
+				s.Open ();
+				s.Peer.Send ("start");
+				s.WaitFor ("status: host-connected.png");
+				s.Do ("sleep");
+				s.WaitFor ("notification: Remote Control Session: Session closed.");
+				s.Do ("wake");
+				s.Peer.WaitFor ("host ", 2);
+				Assert.Contains ("menu Active Users [disabled]\n  menu Terminate Connection [disabled]", s.Shown.Substring (s.Shown.LastIndexOf ("menu Control Panel")));
+			}
+		}
+
+		[Fact]
 		public void GrantPromptRejectsWhenTheTimeRunsOut ()
 		{
 			using (var s = new Session ("permission=1", "grant_time=2")) {

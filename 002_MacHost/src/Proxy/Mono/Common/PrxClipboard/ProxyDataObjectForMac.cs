@@ -546,9 +546,9 @@ namespace Proxy.Mono.Common.PrxClipboard
 			System.IO.Stream ret = null;
 
 			try {
-				ret = File.OpenWrite(filename);
+				ret = File.Create(filename);
 			} catch (Exception ex) {
-				Log.WriteError(0x80000000UL, "GetWriteStreamForFile: OpenWrite({0}) threw exception {1}", filename, ex);
+				Log.WriteError(0x80000000UL, "GetWriteStreamForFile: Create({0}) threw exception {1}", filename, ex);
 			}
 
 			return ret;
@@ -859,6 +859,21 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 				return clipboardAlerts_;
 			}
+		}
+
+		/// <summary>
+		/// A paste ends with its last file: the file errors it had are shown then, once, on the
+		/// main thread, and the next paste starts a new alert.
+		/// </summary>
+		public void FilePasted(int index)
+		{
+			ClipboardAlerts alerts = clipboardAlerts_;
+			if (alerts == null || Formats.Any(f => f.format_ == CF_FILECONTENTS && f.index_ > index)) {
+				return;
+			}
+
+			clipboardAlerts_ = null;
+			NSApplication.SharedApplication.BeginInvokeOnMainThread(() => alerts.RunModal());
 		}
 
 		public override int BeginEnumErrors()

@@ -72,6 +72,8 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 				this.proxyDataObject_.SetDataForType(item, cached, this.lindex_, type);
 			}
+
+			this.proxyDataObject_.FilePasted(this.lindex_);
 		}
 	}
 }
