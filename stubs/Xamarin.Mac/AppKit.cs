@@ -566,7 +566,7 @@ namespace AppKit
 		public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace ();
 		public NSNotificationCenter NotificationCenter { get; } = new NSNotificationCenter ();
 
-		internal static string VolumesFolder => Path.Combine (Path.GetTempPath (), "machost-volumes");
+		internal static string VolumesFolder => Path.Combine (Path.GetTempPath (), "Volumes");
 
 		// Opening a downloaded disk image (a zip here) "mounts" it: extracts it into a volume folder
 		// named after the file and posts NSWorkspaceDidMountNotification with its NSDevicePath.

@@ -18,7 +18,7 @@ namespace MacHost.Tests
 
 		public AppProcess ()
 		{
-			Home = Path.Combine (Path.GetTempPath (), "machost-test-" + Guid.NewGuid ().ToString ("N"));
+			Home = Path.Combine (Path.GetTempPath (), "mac-test-" + Guid.NewGuid ().ToString ("N"));
 			Directory.CreateDirectory (Home);
 		}
 

@@ -15,6 +15,7 @@ namespace MacHost.Tests
 		public void SecondLaunchForARunningGatewayIdIsAnsweredAndQuits ()
 		{
 			using (var app = new AppProcess ()) {
+				app.WriteLogSettings ("<plist><dict><key>Logging</key><dict><key>Level</key><string>Info</string><key>Flags</key><integer>4294967295</integer></dict></dict></plist>");
 				var (input, output) = app.Open ("-a", AppProcess.Bundle, "-n", "--args", "-from_instance", "-gwsid", "GW-A");
 				AppProcess.WaitFor (output, "window opened: Host PIN");
 
@@ -26,6 +27,10 @@ namespace MacHost.Tests
 
 				AppProcess.Send (input, "quit");
 				AppProcess.WaitFor (output, "app: terminated");
+				// The three copies share the log: each line stays whole.
+				System.Threading.Thread.Sleep (500);
+				Assert.Equal (3, Regex.Matches (app.Log, "Log opened").Count);
+				Assert.All (app.Log.TrimEnd ('\n').Split ('\n'), l => Assert.Matches (@"^(MacHOD )?\d{4}-\d\d-\d\d \d\d:", l));
 			}
 		}
 

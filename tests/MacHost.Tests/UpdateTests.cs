@@ -77,8 +77,9 @@ namespace MacHost.Tests
 				Assert.Contains ("txtUpdate: Download failed: ", output);
 				Assert.Empty (Directory.GetFiles (Path.Combine (app.Home, "Downloads")));
 
-				http.Files ["/apps/Other-6.2.zip"] = Image ();
-				app.LaunchUrl = Link (http, "/apps/Other-6.2.zip");
+				// A volume whose name lacks "host" is not this product's.
+				http.Files ["/apps/Proxy-6.2.zip"] = Image ();
+				app.LaunchUrl = Link (http, "/apps/Proxy-6.2.zip");
 				output = app.Run ("", "Yes", "wait 2", "print", "close");
 				Assert.Contains ("workspace: mounted ", output);
 				Assert.Contains ("txtUpdate: Mounting downloaded update image: ", output);

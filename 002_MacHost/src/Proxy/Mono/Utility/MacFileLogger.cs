@@ -38,6 +38,8 @@ namespace Proxy.Mono.Utility.PrxLog
 			lock (gate) {
 				if (writer == null)
 					return;
+				// Other copies of the app write to the same file: each line goes to its current end.
+				writer.BaseStream.Seek (0, SeekOrigin.End);
 				writer.WriteLine ("{0} {1}", name, line);
 				writer.Flush ();
 			}
