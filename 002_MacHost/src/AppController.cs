@@ -60,6 +60,7 @@ namespace MacHost
 		private bool blinkState1 = true;
 		private PermissionToConnectController permissionDlg;
 		private bool permissionDlgActive = false;
+		private bool notificationHandlersAdded = false;
 
 		/// <summary>
 		/// Logger instance tied to thin object
@@ -145,12 +146,10 @@ namespace MacHost
 
 			await host.Initialize();
 			// The Started and Stopped handlers must be attached before Initialize, because running
-			// is set only by them; if Initialize already started the host, it is stopped here
-			// rather than started a second time.
+			// is set only by them; if Initialize already started the host, it is not started a
+			// second time.
 			if (!running)
 				host.Start();
-			else
-				host.Stop();
 			// Subscribed only after the host is initialized, so OnSettingsChanged never runs
 			// before the menu, the windows and the config handler exist.
 			Proxy.Mono.Host.PhSettings.Settings.Instance.SettingsChangedOccasionally += OnSettingsChanged;
@@ -274,15 +273,17 @@ namespace MacHost
 			int waitTimeout = PermMode == 1 ? Proxy.Mono.Host.PhSettings.Settings.Instance.GrantTime : Proxy.Mono.Host.PhSettings.Settings.Instance.RequestTime;
 			permissionDlg = new PermissionToConnectController(PermMode, waitTimeout, Gateway);
 			if (mainCtrl != null)
-				mainCtrl.Window.ReleasedWhenClosed = true;
+				mainCtrl.Window.ReleasedWhenClosed = false;
 			
-			// If the requesting application disconnects, the prompt is closed on the main thread,
-			// which goes through WillClose and reports the result.
+			// If the requesting application disconnects while its own prompt is still the current
+			// one, the prompt is closed on the main thread, which goes through WillClose and
+			// reports the result.
+			PermissionToConnectController requestDlg = permissionDlg;
 			AppInstance.ApplicationDisconnected += delegate (object sender, Proxy.Mono.Host.PhServer.AppIdEventArgs e)
 			{
 				InvokeOnMainThread(delegate
 				{
-					if (permissionDlg != null)
+					if (permissionDlg == requestDlg)
 						permissionDlg.CloseDialog();
 				});
 			};
@@ -375,15 +376,18 @@ namespace MacHost
 			// get the default notification center
 			NSUserNotificationCenter nc = NSUserNotificationCenter.DefaultUserNotificationCenter;
 
-			// A new handler is added on each call, so after n notifications every delivery is
-			// logged n times.
-			nc.DidDeliverNotification += (s, e) => {
-				Log.WriteInfo(TraceLibrary, "UserNotification Notification delivered");
-			};
-			nc.DidActivateNotification += (s, e) => {
-				// Log Touched
-				Log.WriteInfo(TraceLibrary, "UserNotification Notification touched");
-			};
+			// The handlers are added on the first call only, so each delivery is logged once.
+			if (!notificationHandlersAdded)
+			{
+				notificationHandlersAdded = true;
+				nc.DidDeliverNotification += (s, e) => {
+					Log.WriteInfo(TraceLibrary, "UserNotification Notification delivered");
+				};
+				nc.DidActivateNotification += (s, e) => {
+					// Log Touched
+					Log.WriteInfo(TraceLibrary, "UserNotification Notification touched");
+				};
+			}
 			// Returning true shows the banner even while this app is frontmost, where it would
 			// otherwise be suppressed.
 			nc.ShouldPresentNotification = (c, n) => true;

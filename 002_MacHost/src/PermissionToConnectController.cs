@@ -165,6 +165,7 @@ namespace MacHost
 					this.Granted = true;
 				}
 				StopTimer();
+				UnsubscribeFromUserNotifications();
 				Window.Close();
 			}
 		}

@@ -163,7 +163,8 @@ namespace MacHost
 						cpState = State.ENABLED;
 						// If we were not recording before, then set the start tracking required items
 
-						if (!wasRecording)
+						// A recording that began paused has no start time yet and starts here.
+						if (!wasRecording || cpStreamStartTime == DateTime.MinValue)
 						{
 							// The start time is kept across a stop and restart while recording was
 							// on; only the IDLE branch below or Reset clears it.
@@ -256,7 +257,7 @@ namespace MacHost
 
 			lock (thisLock)
 			{
-				if (cpParams != null && !cpPaused)
+				if (cpParams != null && cpParams.Recording && !cpPaused)
 				{
 					// Generate ticks is set if we can generate time tick messages need time ticks when there is a stream 
 					// running. This may not be the case when we are waiting for a facilitator to reconnect

@@ -266,9 +266,8 @@ namespace MacHost
                 if (!WaitForDataflowToStart(RCApplication.wait_for_data_flow_to_start_ms))
                 {
                     Log.WriteInfo(log_category, "Stop Data thread already stopped.");
-                    // If the data thread ended or never reached DATAFLOW, this returns before
-                    // clientApp.Close and before joining the input thread.
-                    return true;
+                    // If the data thread ended or never reached DATAFLOW, the wait below ends as
+                    // soon as it has stopped, and the connection is still closed.
                 }
 
                 //thread can be locked in stateChanged.WaitOne, while next operations need to exit thread from this state

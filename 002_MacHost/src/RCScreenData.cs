@@ -95,9 +95,10 @@ namespace MacHost
         }
       }
 
+      // A data thread that already ended by itself has recorded its result.
       if(!WaitForDataflowToStart()) {
         Log.WriteError(log_type, "Stop Data-flow is not started. Exiting.");
-        return RCApplication.DataStreamingResult.ERROR;
+        return this.streamingRes;
       }
 
       Log.WriteInfo(log_type, "Stop Calling capture.Stop()");
@@ -291,6 +292,8 @@ namespace MacHost
         this.capture.Stop();
       } catch(Exception exc) {
         Log.WriteError(log_type, "ScreenDataThreadProc Exception: {0}", exc.Message);
+        this.streamingRes = RCApplication.DataStreamingResult.ERROR;
+        this.capture.Stop();
       } finally {
         lock(this.thisLock) {
           this.state = State.STOPPED;

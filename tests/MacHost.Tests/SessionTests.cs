@@ -12,13 +12,19 @@ namespace MacHost.Tests
 	{
 		public readonly AppProcess App = new AppProcess ();
 		public readonly LoopbackGateway Peer = new LoopbackGateway ();
+		// A second gateway, when asked for, for a second session at the same time.
+		public readonly LoopbackGateway Second;
 		public readonly string Input, Output;
 
-		public Session (params string[] config)
+		public Session (params string[] config) : this (false, config) { }
+
+		public Session (bool second, params string[] config)
 		{
-			App.WriteConfig (config.Concat (new[] { $"gateways=TCP,{Peer.Port},127.0.0.1" }).ToArray ());
+			Second = second ? new LoopbackGateway ("GW2") : null;
+			App.WriteConfig (config.Concat (new[] { $"gateways=TCP,{Peer.Port},127.0.0.1" + (second ? $";TCP,{Second.Port},127.0.0.1" : "") }).ToArray ());
 			(Input, Output) = App.Open ("-a", AppProcess.Bundle, "-n", "--args", "-debug");
 			Peer.WaitFor ("host ");
+			Second?.WaitFor ("host ");
 		}
 
 		public void Type (params string[] lines) { foreach (var l in lines) AppProcess.Send (Input, l); }
@@ -38,6 +44,7 @@ namespace MacHost.Tests
 			Type ("quit");
 			WaitFor ("app: terminated");
 			Peer.Dispose ();
+			Second?.Dispose ();
 			App.Dispose ();
 		}
 	}
@@ -131,12 +138,23 @@ namespace MacHost.Tests
 		[Fact]
 		public void PeerLeavingClosesThePrompt ()
 		{
-			using (var s = new Session ("permission=1", "grant_time=0")) {
+			using (var s = new Session (true, "permission=1", "grant_time=0")) {
+				// A granted session that ends later leaves another gateway's prompt open.
+				s.Second.Send ("session bob RemoteControl");
+				s.Second.Send ("start");
+				s.WaitFor ("window opened: Permission To Connect");
+				s.Type ("click btnYes");
+				s.Second.WaitFor ("start-incoming");
 				s.Open ();
 				s.Peer.Send ("start");
-				s.WaitFor ("window opened: Permission To Connect");
+				s.WaitFor ("window opened: Permission To Connect", 2);
+				s.Second.Send ("end");
+				s.Second.WaitFor ("close");
+				s.Do ();
+				Assert.Single (s.Shown.Split ('\n'), l => l == "window closed: Permission To Connect");
+
 				s.Peer.Send ("end");
-				s.WaitFor ("window closed: Permission To Connect");
+				s.WaitFor ("window closed: Permission To Connect", 2);
 				Assert.DoesNotContain ("error C004C020", s.Peer.WaitFor ("close"));
 			}
 		}
@@ -164,7 +182,7 @@ namespace MacHost.Tests
 		[Fact]
 		public void PauseShowsTheTextScreenAndResumeReturns ()
 		{
-			using (var s = new Session ()) {
+			using (var s = new Session (true)) {
 				s.Open ();
 				s.Peer.Send ("start");
 				s.Peer.WaitFor ("screen-complete");
@@ -181,6 +199,43 @@ namespace MacHost.Tests
 				Assert.Contains ("back at two", chars);
 				s.Peer.Send ("resume 7");
 				s.Peer.WaitFor ("screen-parameters", 2);
+
+				// The capture device is shared: when this session ends, the other one's capture
+				// is closed, and a pause there still shows its text screen.
+				s.Second.Send ("session bob RemoteControl");
+				s.Second.Send ("start");
+				s.Second.WaitFor ("screen-complete");
+				s.Peer.Send ("end");
+				s.Peer.WaitFor ("close");
+				s.Second.Send ("pause 8 1 7 0 Hold on");
+				s.Second.WaitFor ("stop-sequence");
+			}
+		}
+
+		[Fact]
+		public void RecordingTimeCountsFromItsFirstUnpausedStart ()
+		{
+			using (var s = new Session ()) {
+				s.Open ();
+				s.Peer.Send ("autocheckpoint 0 0 0 0");
+				s.Peer.Send ("start");
+				s.Peer.WaitFor ("screen-complete");
+				// Recording turned on at a checkpoint: ticks count from that checkpoint.
+				s.Peer.Send ("autocheckpoint 1 0 0 60");
+				s.Peer.Send ("start");
+				s.Peer.WaitFor ("start-sequence", 2);
+				s.Peer.WaitFor ("tick ", 3);
+				// Off again, then on while paused: the time starts when the pause ends.
+				s.Peer.Send ("autocheckpoint 0 0 0 0");
+				s.Peer.Send ("start");
+				s.Peer.WaitFor ("start-sequence", 3);
+				s.Peer.Send ("autocheckpoint 1 0 0 60");
+				s.Peer.Send ("pause 7 1 7 0 Hold on");
+				s.Peer.WaitFor ("stop-sequence");
+				s.Peer.Send ("resume 7");
+				var got = s.Peer.WaitFor ("time ", 2);
+				Assert.DoesNotContain ("tick 255", got);
+				Assert.DoesNotContain ("time-paused", got);
 			}
 		}
 
