@@ -71,13 +71,14 @@ namespace MacHost {
 			comboPort.Add ( StandardPort );
 
 			string values;
-			// known_gateway_ports is a comma-separated list such as "443,8443". int.Parse throws
-			// on any entry that is not numeric, and entries that are 0 are skipped.
+			// known_gateway_ports is a comma-separated list such as "443,8443". Empty entries are
+			// skipped, int.Parse throws on any other entry that is not numeric, and entries that
+			// are 0 are skipped.
 			PrxConfig.Global.Handler.GetValue("known_gateway_ports", out values);
 
 			if (values != null) {
 				// Parse values to add.
-				foreach (var PortNum in new List<string>(values.Split (','))) {
+				foreach (var PortNum in new List<string>(values.Split (new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))) {
 					if (int.Parse (PortNum) != 0) {
 						comboPort.Add ( new NSString(PortNum));
 					}

@@ -220,11 +220,10 @@ namespace MacHost
 				currentConfig.LastStatus = 1;
 				Server.Instance.ResendHostStatusToGateways();
 
-				// Step off the removed entry. The refresh then clamps the index against the new
+				// The entries after the removed one move up, so the same position shows the next
+				// one; only the last steps back. The refresh then clamps the index against the new
 				// total.
-				if(currentError < numberOfErrors)
-					currentError++;
-				else
+				if(currentError >= numberOfErrors)
 					currentError--;
 
 				RefreshErrors();

@@ -350,7 +350,8 @@ namespace MacHost
 
 		/// <summary>
 		/// Maps bytes per second to the 0..100 slider, with 100 meaning unlimited and 20 KB or less
-		/// giving 0. Example: 204800 bytes is 200 KB, and ceil(180/1.81) gives 100.
+		/// giving 0. Example: 204800 bytes is 200 KB, and floor(180/1.81) gives 99, which maps back
+		/// to 200 KB.
 		/// </summary>
 		private int GetBandwidthLimitSliderValue(int limit) {
 			if (limit == -1) {
@@ -362,7 +363,7 @@ namespace MacHost
 				} else if (limit <= 20) {
 					return 0;
 				} else {
-					return (int) Math.Ceiling ((limit - 20D) / 1.81D);
+					return (int) Math.Floor ((limit - 20D) / 1.81D);
 				}
 			}
 		}
@@ -791,7 +792,7 @@ namespace MacHost
 					break;
 
 				default:
-					this.labelStatReport.StringValue = string.Format ("Action # {0} : {0}".tr(), eventCode, wszInfo);
+					this.labelStatReport.StringValue = string.Format ("Action # {0} : {1}".tr(), eventCode, wszInfo);
 					break;
 			}
 		}

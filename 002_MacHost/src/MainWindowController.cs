@@ -97,12 +97,14 @@ namespace MacHost
 				{
 					Window.BackgroundColor = NSColor.FromPatternImage(NSImage.ImageNamed("~BugPanelBackground~-Initializing.png"));
 					EnableButtonTerminate(false);
+					EnableCheckForAlerts(false);
 					break;
 				}
 				case HostState.Running:
 				{
 					Window.BackgroundColor = NSColor.FromPatternImage(NSImage.ImageNamed("~BugPanelBackground~-Initializing.png"));
 					EnableButtonTerminate(false);
+					EnableCheckForAlerts(false);
 					break;
 				}
 				case HostState.ConnectedToGateway:

@@ -74,6 +74,8 @@ namespace MacHost.Tests
 		public void APortThatIsNotANumberKeepsTheDialog ()
 		{
 			using (var app = new AppProcess ()) {
+				// A known-port list with a trailing comma still opens the dialog.
+				app.WriteConfig ("known_gateway_ports=8443,");
 				var output = Run (app, new[] { "pick segGateway 0", "type txtStationSpecifier 127.0.0.1", "type comboPort 80a", "click btnOk", "OK", "type comboPort 65536", "click btnOk", "OK", "print Gateway", "click btnCancel" });
 				Assert.Equal (2, output.Split ('\n').Count (l => l == "alert: 'Port' is not valid: it must be a whole number from 0 to 65535."));
 				Assert.Contains ("comboPort: 65536\n", output);
