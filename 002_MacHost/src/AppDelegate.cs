@@ -292,10 +292,10 @@ namespace MacHost
 				{
 					Version stateVersion = new Version(state.HODVersion);
 					
-					// CompareTo returns -1 only when the running version is lower. Note that a
-					// 3-part Version sorts below the same numbers with a 4th part, e.g. 5.2.1 <
-					// 5.2.1.0.
-					if ( instanceVersion.CompareTo(stateVersion) == -1 )
+					// CompareTo returns -1 only when the running version is lower. The running
+					// version has three parts, so only the first three of the state's are
+					// compared: 5.2.1 is not lower than 5.2.1.0.
+					if ( instanceVersion.CompareTo(new Version(stateVersion.Major, stateVersion.Minor, Math.Max(stateVersion.Build, 0))) == -1 )
 					{
 
 						NSAlert alert = new NSAlert(); 
@@ -446,11 +446,11 @@ namespace MacHost
 			
             Log.WriteInfo(DebugFlagType.HostStartup, "LaunchInstance State: {0}, Process Arguments: {1}", newInstanceState, processArgsString);
 
-			System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("open", processArgsString){UseShellExecute  = false});
+			using System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("open", processArgsString){UseShellExecute  = false});
 			
-			// If open has already exited when checked, the launch is treated as failed and no
-			// search follows.
-			if (process.HasExited)
+			// If open has already exited with an error when checked, the launch is treated as
+			// failed and no search follows.
+			if (process.HasExited && process.ExitCode != 0)
 				return false;
 			
 			DateTime startTime = System.DateTime.Now;

@@ -99,7 +99,9 @@ namespace MacHost
       this.state = State.UPDATING;
       ReportProgress(MOUNT_PART, String.Format("Mounting downloaded update image: {0}.", this.downloadFile));
 
-      NSWorkspace.SharedWorkspace.OpenFile(this.downloadFile, "Finder", false);
+      if(!NSWorkspace.SharedWorkspace.OpenFile(this.downloadFile, "Finder", false)) {
+        ReportError("Update failed. Cannot mount downloaded update image.");
+      }
     }
 
 
@@ -120,7 +122,8 @@ namespace MacHost
         return;
       }
 
-      string osaErr = "repeat until window \"PROXY Pro Host\" of application \"Finder\" exists\n" +
+      string osaErr = "set waitUntil to (current date) + 10\n" +
+        "repeat until window \"PROXY Pro Host\" of application \"Finder\" exists or (current date) > waitUntil\n" +
         "end repeat\n" +
         "tell application \"Finder\" to close window \"PROXY Pro Host\"";
       NSAppleScript scr = new NSAppleScript(osaErr);
@@ -176,8 +179,9 @@ namespace MacHost
       this.txtUpdate.StringValue = message;
 
       CloseApp = true;
-      System.Threading.Thread.Sleep(1000);
-      CloseUpdateUI();
+      // The window closes a second later from the run loop, so the message is drawn first.
+      NSTimer closeTimer = NSTimer.CreateScheduledTimer(1.0, (t) => { CloseUpdateUI(); });
+      NSRunLoop.Current.AddTimer(closeTimer, NSRunLoopMode.ModalPanel);
     }
 
     private void ReportError(string error)
@@ -220,7 +224,7 @@ namespace MacHost
     {
       this.BeginInvokeOnMainThread(() => {
         double val100Parts = e.TotalBytesToReceive / 100.0;
-        double val = (e.BytesReceived / val100Parts) * (DOWNLOAD_PART / 100.0);
+        double val = val100Parts > 0 ? (e.BytesReceived / val100Parts) * (DOWNLOAD_PART / 100.0) : 0;
         ReportProgress(val, String.Format("Downloading: {0:F1}KB of {1:F1}KB.", 
           (float)e.BytesReceived / 1024.0, (float)e.TotalBytesToReceive / 1024.0));
       });

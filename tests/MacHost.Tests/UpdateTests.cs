@@ -39,7 +39,7 @@ namespace MacHost.Tests
 				var output = app.Run ("", "Yes", "wait 5", "print menu");
 				Assert.Contains ("window opened: Host Update", output);
 				Assert.Contains ("workspace: mounted ", output);
-				Assert.Contains ("applescript: repeat until window \"PROXY Pro Host\" of application \"Finder\" exists", output);
+				Assert.Contains ("applescript: set waitUntil to (current date) + 10 repeat until window \"PROXY Pro Host\" of application \"Finder\" exists or (current date) > waitUntil", output);
 				Assert.EndsWith ("window closed: Host Update\napp: terminated\n", output);
 				Assert.True (File.Exists (Path.Combine (app.Home, "Downloads/ProxyHost-6.2-2.zip")));
 				Assert.Contains ("ReportSuccess Success: Running update. Application will now exit.", app.Log);
