@@ -23,6 +23,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 		private nint changeCount_;
 		private bool enableEvents_;
+		private int timerGeneration_;
 
 		private bool settingClipboardContents_;
 
@@ -70,7 +71,8 @@ namespace Proxy.Mono.Common.PrxClipboard
 			}
 
 			// The loop is started outside the lock; RunTimer reads enableEvents_ without taking
-			// it.
+			// it. A loop still sleeping from before an off and on again ends, and the new one
+			// takes its place.
 			if (startTimer)
 			{
 				StartTimer();
@@ -80,14 +82,15 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 		private void StartTimer()
 		{
-			System.Threading.Tasks.Task.Factory.StartNew(() => { RunTimer(); } );
+			int generation = System.Threading.Interlocked.Increment(ref this.timerGeneration_);
+			System.Threading.Tasks.Task.Factory.StartNew(() => { RunTimer(generation); } );
 		}
 
 
-		private async System.Threading.Tasks.Task RunTimer()
+		private async System.Threading.Tasks.Task RunTimer(int generation)
 		{
 			// Disabling stops the loop at its next pass, up to one interval later.
-			while (this.enableEvents_)
+			while (this.enableEvents_ && generation == this.timerGeneration_)
 			{
 				CheckChangeCount();
 
@@ -176,11 +179,16 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 			this.settingClipboardContents_ = true;
 
-			// The count returned by the write becomes the new baseline, so the next poll sees no
-			// change from it.
-			this.changeCount_ = macobj.DelayRenderDataObject();	// does NOT trigger dataset rendering
-
-			this.settingClipboardContents_ = false;
+			try
+			{
+				// The count returned by the write becomes the new baseline, so the next poll sees no
+				// change from it.
+				this.changeCount_ = macobj.DelayRenderDataObject();	// does NOT trigger dataset rendering
+			}
+			finally
+			{
+				this.settingClipboardContents_ = false;
+			}
 
 			// no need to send anything
 			clsmsgserver.DataObject = macobj;
