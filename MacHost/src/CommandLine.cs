@@ -11,14 +11,14 @@ namespace MacHost
     public CommandLine(string[] Args)
     {
       this.Parameters = new StringDictionary();
-      Regex Spliter = new Regex(@"^-{1,2}", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+      Regex Splitter = new Regex(@"^-{1,2}", RegexOptions.IgnoreCase | RegexOptions.Compiled);
       Regex Remover = new Regex(@"^['""]?(.*?)['""]?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
       string Parameter = null;
       string[] Parts;
       foreach (string Txt in Args)
       {
-        Parts = Spliter.Split(Txt, 3);
+        Parts = Splitter.Split(Txt, 3);
         switch (Parts.Length)
         {
 

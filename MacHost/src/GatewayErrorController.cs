@@ -192,11 +192,11 @@ namespace MacHost
 		private void ShowErrorNavigation()
 		{
 			// With one error or none, the navigation arrows and the numbering are hidden.
-			bool enabled = numberOfErrors <= 1;
+			bool hidden = numberOfErrors <= 1;
 
-			btnErrorBack.Hidden = enabled;
-			btnErrorForward.Hidden = enabled;
-			txtErrorNumbering.Hidden = enabled;
+			btnErrorBack.Hidden = hidden;
+			btnErrorForward.Hidden = hidden;
+			txtErrorNumbering.Hidden = hidden;
 			txtErrorNumbering.StringValue = string.Format("Error {0} of {1}", currentError, numberOfErrors);
 		}
 

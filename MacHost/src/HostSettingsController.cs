@@ -101,8 +101,8 @@ namespace MacHost
 
 			// Runs the selection logic with nothing selected yet, so the segments that need a
 			// selected row start disabled.
-			this.GatewayTableSelectionChanged (TableViewDelegate.TableType.Gateways);
-			this.GatewayTableSelectionChanged (TableViewDelegate.TableType.Tags);
+			this.TableSelectionChanged (TableViewDelegate.TableType.Gateways);
+			this.TableSelectionChanged (TableViewDelegate.TableType.Tags);
 		}
 
 		private void HandleBeforeOrderFront(object sender, EventArgs e) {
@@ -393,10 +393,10 @@ namespace MacHost
 		}
 
 		/// <summary>
-		/// Despite its name, this handles both tables. Segment 0 (Add) stays enabled; segments 1 to
-		/// 5 need a valid row, and 6 (View Error) also needs a certificate error on that row.
+		/// Handles both tables. Segment 0 (Add) stays enabled; segments 1 to 5 need a valid row,
+		/// and 6 (View Error) also needs a certificate error on that row.
 		/// </summary>
-		private void GatewayTableSelectionChanged(TableViewDelegate.TableType CurrentTableType) {
+		private void TableSelectionChanged(TableViewDelegate.TableType CurrentTableType) {
 
 			if (CurrentTableType == TableViewDelegate.TableType.Gateways) {
 				int row = (int)this.tblGateways.SelectedRow;
@@ -946,7 +946,7 @@ namespace MacHost
             }
 
 			public override void SelectionDidChange(NSNotification notification) {
-				Controller.GatewayTableSelectionChanged (this.CurrentTableType);
+				Controller.TableSelectionChanged (this.CurrentTableType);
 			}
 		}
 

@@ -12,7 +12,7 @@ namespace MacHost
 		/// <summary>
 		/// Cursor position inside the window at mouse-down, in window coordinates.
 		/// </summary>
-		CGPoint draggingInitilaLocation = new CGPoint(0, 0);
+		CGPoint draggingInitialLocation = new CGPoint(0, 0);
 
 		public MainWindow (IntPtr handle) : base (handle)
 		{
@@ -47,8 +47,8 @@ namespace MacHost
 
 		public override void MouseDown(NSEvent theEvent)
 		{
-			draggingInitilaLocation.X = theEvent.LocationInWindow.X;
-			draggingInitilaLocation.Y = theEvent.LocationInWindow.Y;
+			draggingInitialLocation.X = theEvent.LocationInWindow.X;
+			draggingInitialLocation.Y = theEvent.LocationInWindow.Y;
 			base.MouseDown(theEvent);
 		}
 
@@ -56,7 +56,7 @@ namespace MacHost
 		{
 			// Shifts the origin by the cursor's offset from the grab point; grabbing at x 10 and
 			// dragging to x 25 moves the frame 15 right.
-			CGPoint pt = new CGPoint(Frame.X - (draggingInitilaLocation.X - theEvent.LocationInWindow.X), Frame.Y - (draggingInitilaLocation.Y - theEvent.LocationInWindow.Y));
+			CGPoint pt = new CGPoint(Frame.X - (draggingInitialLocation.X - theEvent.LocationInWindow.X), Frame.Y - (draggingInitialLocation.Y - theEvent.LocationInWindow.Y));
 			SetFrameOrigin(pt);
 			base.MouseDragged(theEvent);
 		}

@@ -641,14 +641,14 @@ namespace MacHost
                     }
 
                     // Make a decision about whether we are streaming text or screen
-                    DataStreamingResult res2;
+                    DataStreamingResult streamingResult;
                     if (res.TextScreen)
-                        res2 = SendScreenDataDOS(res); // Will wait for streamingType to change
+                        streamingResult = SendScreenDataDOS(res); // Will wait for streamingType to change
                     else
-                        res2 = SendScreenDataUMSC(); // Will wait for streamingType to change
+                        streamingResult = SendScreenDataUMSC(); // Will wait for streamingType to change
 
                     // Error returned, do whatever
-                    if (res2 == DataStreamingResult.ERROR)
+                    if (streamingResult == DataStreamingResult.ERROR)
                         throw new ScreenDataErrorException();
 
                     // The states should be correct
