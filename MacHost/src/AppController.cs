@@ -352,8 +352,7 @@ namespace MacHost
 		{
 			Log.WriteInfo(TraceLibrary, "UserNotification Notification({0} : {1})", Title, Text);
 
-			// Version values are encoded as major*100+minor, so 1008 means 10.8.
-			if (Utilities.OSXMajorMinorVersion < 1008)
+			if (Utilities.OSXMajorMinorVersion < Utilities.OSXMountainLion)
 			{
 				Log.WriteInfo(TraceLibrary, "UserNotification Notifications are only available in OS X v10.8 and later.");
 				return;
@@ -663,8 +662,8 @@ namespace MacHost
 			nint result = alert.RunModal();
 			if (hostPINCtrl != null)
 				hostPINCtrl.Window.Level = NSWindowLevel.ScreenSaver + 1;
-			// 1000 is the return code for the first button added, Ok.
-			return result == 1000;
+			// The first button added is Ok.
+			return result == (int)NSAlertButtonReturn.First;
 		}
 
 		private void OnUpdate()

@@ -390,7 +390,7 @@ namespace MacHost
 				// Ranges: minimum bytes 0 to 512 000, maximum bytes 204 800 up, interval 30 s to
 				// 24 h, minimum time 15 s to 60 s, so the 45 s default stays.
 				CpMinBytes = Math.Max (0, Math.Min (512 * 1000, CpMinBytes));
-				CpMaxBytes = Math.Max (200 * 1024, Math.Min (2147483647, CpMaxBytes));
+				CpMaxBytes = Math.Max (200 * 1024, Math.Min (int.MaxValue, CpMaxBytes));
 				CpMilliseconds = Math.Max (30 * 1000, Math.Min(24 * 60 * 60 * 1000, CpMilliseconds));
 				CpMinMilliseconds = Math.Max (15 * 1000, Math.Min (60 * 1000, CpMinMilliseconds));
 			}

@@ -146,9 +146,9 @@ namespace MacHost
 
 			GatewayConfigList configs = this.settings.GatewayConfigs;
 			foreach(GatewayConfig currentConfig in configs) {
-				// A LastStatus of 0 or 1 is never listed; 1 is also the value set after a
-				// certificate is accepted.
-				if(currentConfig.LastStatus == 0 || currentConfig.LastStatus == 1) continue;
+				// SUCCESS and NotAttempted are never listed; NotAttempted is also the value set
+				// after a certificate is accepted.
+				if(currentConfig.LastStatus == GatewayStatus.SUCCESS || currentConfig.LastStatus == GatewayStatus.NotAttempted) continue;
 
 				bool configFailed = true;
 				// A config is not listed if any config with the same GatewayGUID succeeded, so one
@@ -215,9 +215,9 @@ namespace MacHost
 
 			//Tell the server the user has accepted the error(either for any cert or particular cert) so the Host will retry.
 			if(currentConfig.CertError.Action != CertErrorAction.REJECT) {
-				// Status 1 removes this config from the list on the next refresh, until the server
-				// reports a new status.
-				currentConfig.LastStatus = 1;
+				// NotAttempted removes this config from the list on the next refresh, until the
+				// server reports a new status.
+				currentConfig.LastStatus = GatewayStatus.NotAttempted;
 				Server.Instance.ResendHostStatusToGateways();
 
 				// The entries after the removed one move up, so the same position shows the next

@@ -54,9 +54,9 @@ namespace MacHost
 		public override void AwakeFromNib () {
 			this.txtStationName.EditingEnded += new EventHandler(this.OnStationNameEditingEnded);
 
-			// Popup notifications are offered only when the OS version value is at least 1008;
+			// Popup notifications are offered only from OS X Mountain Lion on;
 			// below that the checkbox is forced off and disabled, and load and save skip it.
-			if (Utilities.OSXMajorMinorVersion >= 1008) {
+			if (Utilities.OSXMajorMinorVersion >= Utilities.OSXMountainLion) {
 				this.btnEnablePopupNotifications.Activated += (sender, e) => {
 					// Only bit 0 of HostNotifications belongs to this checkbox; the other bits are
 					// kept as they are.
@@ -132,7 +132,7 @@ namespace MacHost
 			}
 
 			if (ID == -9999 || ID == 45) {
-				if (Utilities.OSXMajorMinorVersion >= 1008) {
+				if (Utilities.OSXMajorMinorVersion >= Utilities.OSXMountainLion) {
 					this.btnEnablePopupNotifications.State = (this.settings.HostNotifications & 1) != 0 ? NSCellStateValue.On : NSCellStateValue.Off;
 				}
 			}
@@ -198,7 +198,7 @@ namespace MacHost
 		private void SaveConfigFromUI() {
 			this.settings.StationName = this.txtStationName.StringValue.Trim ();
 
-			if (Utilities.OSXMajorMinorVersion >= 1008) {
+			if (Utilities.OSXMajorMinorVersion >= Utilities.OSXMountainLion) {
 				if (this.btnEnablePopupNotifications.State == NSCellStateValue.On)
 					this.settings.HostNotifications |= 1;
 				else
@@ -921,9 +921,8 @@ namespace MacHost
 			alert.AddButton(secondButton.tr());
 			alert.Buttons [0].KeyEquivalent = "";
 			alert.Buttons [1].KeyEquivalent = "";
-			// Returns true only for the first button; 1000 is the AppKit return code for the first
-			// alert button.
-			return ((int) alert.RunSheetModal (window, NSApplication.SharedApplication) == 1000);
+			// Returns true only for the first button.
+			return alert.RunSheetModal (window, NSApplication.SharedApplication) == (int)NSAlertButtonReturn.First;
 		}
         #endregion
 
@@ -1036,14 +1035,14 @@ namespace MacHost
 					case "STATUS_ICON":
 						switch (gwConfig.LastStatus)
 						{
-							case 0:
+							case GatewayStatus.SUCCESS:
 								// Note that for the user's sake we do not show a Gateway as
 								// secured until we are actually connected.
 								if (gwConfig.IsConnectionActive)
 									return this.greenStatusImg;
 								return this.yellowStatusImg;
 							
-							case 1:
+							case GatewayStatus.NotAttempted:
 								return this.redStatusImg;
 							
 							default:
@@ -1057,9 +1056,9 @@ namespace MacHost
 						return new NSString (gwConfig.Protocol + (gwConfig.Port == 0 ? "" : " on " + gwConfig.Port));
 							
 					case "LAST_STATUS":
-						// Status 0 (ok) and 1 (pending) are not errors; any other value is shown
-						// as an 8-digit hex code.
-						if (gwConfig.LastStatus == 0 || gwConfig.LastStatus == 1) {
+						// SUCCESS and NotAttempted (pending) are not errors; any other value is
+						// shown as an 8-digit hex code.
+						if (gwConfig.LastStatus == GatewayStatus.SUCCESS || gwConfig.LastStatus == GatewayStatus.NotAttempted) {
 							return new NSString ("0x0");
 						} else {
 							return new NSString ("Error: 0x" + gwConfig.LastStatus.ToString ("X8"));
@@ -1074,10 +1073,10 @@ namespace MacHost
 					case "LAST_STATUS_MSG":
 						switch (gwConfig.LastStatus)
 						{
-							case 0:
+							case GatewayStatus.SUCCESS:
 								return new NSString ("Ok");
 									
-							case 1:
+							case GatewayStatus.NotAttempted:
 								return new NSString ("Connection attempt is pending");
 									
 							default:

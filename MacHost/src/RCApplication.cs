@@ -781,12 +781,12 @@ namespace MacHost
             {
                 // Each input packet has a 3-byte header whose bytes 1 and 2 give the payload
                 // length read next.
-                if (ReadExactCount(reader, buffer, 0, 3) < 3)
+                if (ReadExactCount(reader, buffer, 0, input_msg_header_size) < input_msg_header_size)
                 {
                     Log.WriteInfo(log_category, "InputDataThreadProc Read less data than expected.");
                     break;
                 }
-                int expectedSize = ExpectingPacketDataSize(buffer, 0, 3);
+                int expectedSize = ExpectingPacketDataSize(buffer, 0, input_msg_header_size);
                 if (expectedSize < 0)
                 {
                     Log.WriteInfo(log_category, "InputDataThreadProc Invalid packet size.");
@@ -794,13 +794,13 @@ namespace MacHost
                 }
                 // The buffer grows only for larger packets and keeps the header; for example a
                 // 20000-byte payload needs 20003 bytes.
-                if (expectedSize + 3 > buffer.Length)
+                if (expectedSize + input_msg_header_size > buffer.Length)
                 {
-                    byte[] larger = new byte[expectedSize + 3];
-                    Buffer.BlockCopy(buffer, 0, larger, 0, 3);
+                    byte[] larger = new byte[expectedSize + input_msg_header_size];
+                    Buffer.BlockCopy(buffer, 0, larger, 0, input_msg_header_size);
                     buffer = larger;
                 }
-                if (ReadExactCount(reader, buffer, 3, expectedSize) < expectedSize)
+                if (ReadExactCount(reader, buffer, input_msg_header_size, expectedSize) < expectedSize)
                 {
                     Log.WriteInfo(log_category, "InputDataThreadProc Read less data than expected.");
                     break;
@@ -816,7 +816,7 @@ namespace MacHost
 
                 if (queryThread != null)
                 {
-                    if (!queryThread.ProcessMessage(buffer, 0, expectedSize + 3, input_msg_header_size))
+                    if (!queryThread.ProcessMessage(buffer, 0, expectedSize + input_msg_header_size, input_msg_header_size))
                     {
                         Log.WriteInfo(log_category, "InputDataThreadProc Error processing input message.");
                         break;

@@ -14,7 +14,7 @@ namespace MacHost
   {
     private const int cap_buffer_size = 16384;
     private const int wait_capturing_to_stop_ms = 10000;
-    private const int screen_completed_error = 1003;
+    private const int screen_completed_error = RCMacNativeCapturing.PRXCAP_ERR_CLOSED;
     private const ulong log_type = 2097152;
 
     // Thread-starting vars

@@ -118,8 +118,8 @@ namespace MacHost
 					// "WSS on 8443".
 					return Conf.Protocol + (Conf.Port==0 ? "" : " on " + Conf.Port);
 				case "Last Status":
-					// Both 0 and 1 are shown as success, "0x0".
-					if (Conf.LastStatus == 0 || Conf.LastStatus == 1 )
+					// Both SUCCESS and NotAttempted are shown as success, "0x0".
+					if (Conf.LastStatus == GatewayStatus.SUCCESS || Conf.LastStatus == GatewayStatus.NotAttempted)
 						return "0x0";
 					else
 						return "Error: 0x" + Conf.LastStatus.ToString ("X8");

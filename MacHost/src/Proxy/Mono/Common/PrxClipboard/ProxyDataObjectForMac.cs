@@ -928,7 +928,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 		{
 			// Only one file stream may be open at a time; EndEnumData must close it before the
 			// next begins.
-			if (fmtetc.format_ == 49157) {  // CF_FILECONTENTS
+			if (fmtetc.format_ == CF_FILECONTENTS) {
 				if (fileStream_ != null) {
 					return unchecked ((int)0x80004005);     // E_FAIL
 				}

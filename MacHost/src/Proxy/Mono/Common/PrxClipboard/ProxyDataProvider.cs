@@ -45,7 +45,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 			var fmtetc = new FormatEtc(
 				(ushort)fmt,
 				type,
-				(fmt != 49156u) ? this.lindex_ : -1,
+				(fmt != ProxyDataObject.CF_FILEGROUPDESCRIPTOR) ? this.lindex_ : -1,
 				true,
 				Tymed.TYMED_HGLOBAL,
 				(uint)DropEffect.Copy
