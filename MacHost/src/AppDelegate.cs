@@ -139,7 +139,7 @@ namespace MacHost
 
                     NSAlert alert = new NSAlert
                     {
-                        MessageText = string.Format(errorMessage),
+                        MessageText = errorMessage,
                         InformativeText = e.Message,
                         AlertStyle = NSAlertStyle.Critical,
                     };
@@ -304,7 +304,7 @@ namespace MacHost
 						alert.AddButton("Yes".tr());
 						alert.AddButton("No".tr());
 
-                        if (alert.RunModal() == (nint)(int)NSAlertButtonReturn.First)
+                        if (alert.RunModal() == (int)NSAlertButtonReturn.First)
 						{
 							Log.WriteInfo(DebugFlagType.HostStartup, "SetState User choose to upgrade Host version. Exiting.");
 					        // Choosing upgrade opens the update window modally and then rejects
@@ -389,7 +389,7 @@ namespace MacHost
 
             userInfo.Add(RequestIdKey, new NSString(currentInstanceRequestId));
 
-            string cmdLine = string.Join(" ", state.ConvertToCommandLine()); ;
+            string cmdLine = string.Join(" ", state.ConvertToCommandLine());
 
 		    // Flag and event are cleared before posting so a reply from a previous search cannot
 		    // leak into this one.
@@ -487,14 +487,12 @@ namespace MacHost
 
 	    private Version GetHostAppVersion()
 	    {
-            NSString sValue = (NSString)NSBundle.MainBundle.InfoDictionary["ProxyVersion"];
-            string sVersion = sValue;
+            string sVersion = (NSString)NSBundle.MainBundle.InfoDictionary["ProxyVersion"];
             // Uses ProxyVersion and falls back to the short version string when it is empty. If
             // the ProxyVersion key is absent, the cast yields null and Length throws.
             if (sVersion.Length == 0)
             {
-                sValue = (NSString)NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"];
-                sVersion = sValue;
+                sVersion = (NSString)NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"];
             }
             // Two to four dotted parts are parsed, with a missing build part set to 0, e.g. "5.2"
             // -> 5.2.0. Any other count gives 10.0.0.1000. A non-numeric part makes int.Parse
@@ -516,8 +514,8 @@ namespace MacHost
         private Version GetHostAppVersion_Mac()
         {
             // The x.y.z is Apple App Store friendly for the application version
-            NSString sValue = (NSString)NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"];
-            string[] Tokens = ((string)sValue).Split('.');
+            string sVersion = (NSString)NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"];
+            string[] Tokens = sVersion.Split('.');
 
             switch (Tokens.Length)
             {

@@ -109,7 +109,7 @@ namespace MacHost
     [Export ("discMounted:")]
     public void discMounted(NSNotification note)
     {
-      String path = (String)(NSString)note.UserInfo["NSDevicePath"];
+      String path = (NSString)note.UserInfo["NSDevicePath"];
       if(path == null || !path.ToLower().Contains("proxy") || !path.ToLower().Contains("host")) {
         return;
       }
@@ -143,7 +143,7 @@ namespace MacHost
       String app = Path.Combine(this.volumePath, "PROXY Pro Host Installer.app");
 
       Log.WriteInfo(LOG_TYPE, "RunUpdate Got update app: {0}", app);
-      ReportProgress(UPDATE_PART, String.Format("Running update."));
+      ReportProgress(UPDATE_PART, "Running update.");
 
       String arguments = String.Format("-a '{0}' -n --args {1}", app.Replace("'", "'\\''"),
         String.Join(" ", this.CmdState.ConvertToCommandLine()));

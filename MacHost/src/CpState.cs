@@ -270,8 +270,8 @@ namespace MacHost
 					// a valid time base, which it does after it parses any packet.
 				
 					if (generateTicks // If host link is disconnected, the client side can stop the time ticks
-						&& ((forceTimeSynchronization && (int)cpState >= (int)State.WAITING_FOR_SCREEN_COMPLETE)
-							|| (!forceTimeSynchronization && (int)cpState > (int)State.WAITING_FOR_SCREEN_COMPLETE)))
+						&& ((forceTimeSynchronization && cpState >= State.WAITING_FOR_SCREEN_COMPLETE)
+							|| (!forceTimeSynchronization && cpState > State.WAITING_FOR_SCREEN_COMPLETE)))
 					{
 						// The tick base advances only by whole hundredths, so repeated calls do
 						// not drift.
@@ -307,7 +307,7 @@ namespace MacHost
 							// After the minimum time, either the byte cap or the full interval
 							// fires. cpOutputBytes stops growing once ARMED, so the byte test uses
 							// the count reached at arming.
-							if (cpOutputBytes >= (ulong)cpParams.CpMaxBytes
+							if (cpOutputBytes >= cpParams.CpMaxBytes
 								|| (cpResults.EvalTime - cpFromArmedToCpCount).TotalMilliseconds >= cpParams.CpMilliseconds)
 							{
 								// FIRED is final until the next Start; nothing here rearms it.

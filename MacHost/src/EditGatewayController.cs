@@ -45,10 +45,8 @@ namespace MacHost {
 		/// </summary>
 		public EditGatewayController (int port, string protocol, string stationSpecifier) : base ("EditGateway") {
 			OriginalPort = Port = port;
-			string A = protocol == null ? "" : protocol;
-			OriginalProtocol = Protocol = A;
-			A = stationSpecifier == null ? "" : stationSpecifier;
-			OriginalStationSpecifier = StationSpecifier = A;
+			OriginalProtocol = Protocol = protocol ?? "";
+			OriginalStationSpecifier = StationSpecifier = stationSpecifier ?? "";
 			IsChanged = false;
 			IsCanceled = false;
 			Initialize ();

@@ -986,11 +986,10 @@ namespace MacHost
 				if (keys == null || row >= keys.Length) {
 					return new NSString ("");
 				}
-				var colKey = new NSString(tableColumn.Identifier.ToString());
 				try {
-					var tagName = keys [(long)row];
+					var tagName = keys [row];
 					var tagValue = settings.ExtensionTagsAsDictionary [tagName];
-					switch ((string)colKey) {
+					switch (tableColumn.Identifier.ToString()) {
 						case "NAME":
 							return new NSString (tagName);
 						case "VALUE":
@@ -1029,9 +1028,8 @@ namespace MacHost
 				if (row >= this.settings.GatewayConfigs.Count) {
                             return null;
                         }
-				var colKey = new NSString(tableColumn.Identifier.ToString());
 				var gwConfig = this.settings.GatewayConfigs[(int)row];
-				switch ((string)colKey) {
+				switch (tableColumn.Identifier.ToString()) {
 					case "STATUS_ICON":
 						switch (gwConfig.LastStatus)
 						{

@@ -27,10 +27,10 @@ namespace MacHost
 		{
 			Debug.Log.WriteError("-----------------------------------------------");
 			Debug.Log.WriteError("Fatal unhandled exception encountered:");
-			if (e.ExceptionObject is Exception)
+			if (e.ExceptionObject is Exception exception)
 			{
-				Debug.Log.WriteException((Exception)e.ExceptionObject);
-				Debug.Log.WriteError("Stack Trace:\r\n{0}",((Exception)e.ExceptionObject).StackTrace);
+				Debug.Log.WriteException(exception);
+				Debug.Log.WriteError("Stack Trace:\r\n{0}", exception.StackTrace);
 			}
 			else
 			{

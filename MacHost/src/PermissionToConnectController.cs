@@ -141,10 +141,10 @@ namespace MacHost
 		private void RefreshTimerMessage()
 		{
 			if(Permission == 1) {
-				txtCountdownMessage.StringValue = string.Format("Time remaining before automatic rejection:".tr());
+				txtCountdownMessage.StringValue = "Time remaining before automatic rejection:".tr();
 				txtCountdown.StringValue = string.Format("{0} seconds".tr(), this.Time);
 				} else {
-				txtCountdownMessage.StringValue = string.Format("Time remaining before automatic acceptance:".tr());
+				txtCountdownMessage.StringValue = "Time remaining before automatic acceptance:".tr();
 				txtCountdown.StringValue = string.Format("{0} seconds".tr(), this.Time);
 			}
 		}

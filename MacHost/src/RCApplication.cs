@@ -292,7 +292,7 @@ namespace MacHost
             if (inputDataThread != null)
                 inputDataThread.Join(wait_capturing_to_stop_ms);
 
-            host.UserNotification("Remote Control Session", string.Format("Session closed."));
+            host.UserNotification("Remote Control Session", "Session closed.");
 
             return true;
         }
@@ -431,7 +431,7 @@ namespace MacHost
             {
                 return string.Format("User \"{0}\" at \"{1}\"", identity, viewer.Address);
             }
-            return string.Format("Recording");
+            return "Recording";
         }
 
         private string GetViewerActionString(WireProtocolViewerEnteredJointArgs viewer, bool joined)

@@ -69,19 +69,19 @@ namespace MacHost
                 int k = 0;
                 for (int j = 0; j < lenspc; j++)
                 {
-                    RowDataMsg[i].data[k++] = (byte)byCharSpace;
-                    RowDataMsg[i].data[k++] = (byte)lBackAttr;
+                    RowDataMsg[i].data[k++] = byCharSpace;
+                    RowDataMsg[i].data[k++] = lBackAttr;
                 }
                 for (int j = 0; j < lenstr; j++)
                 {
                     RowDataMsg[i].data[k++] = Convert.ToByte(lines [i] [j]);
-                    RowDataMsg[i].data[k++] = (byte)lTextAttr;
+                    RowDataMsg[i].data[k++] = lTextAttr;
                 }
                 lenspc = DOSMODE_WINDOWWIDTH - lenspc - lenstr;
                 for (int j = 0; j < lenspc; j++)
                 {
-                    RowDataMsg[i].data[k++] = (byte)byCharSpace;
-                    RowDataMsg[i].data[k++] = (byte)lBackAttr;
+                    RowDataMsg[i].data[k++] = byCharSpace;
+                    RowDataMsg[i].data[k++] = lBackAttr;
                 }
             }
 

@@ -201,7 +201,7 @@ namespace MacHost
 
 			public override nint GetRowCount (NSTableView tableView)
 			{
-				return (nint)Records.Count;
+				return Records.Count;
 			}
 
 			public override NSObject GetObjectValue (NSTableView tableView, NSTableColumn tableColumn, nint row)

@@ -467,8 +467,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 			Log.WriteInfo(0x80000000UL, "CollectFiles: starting filename={0}", Name);
 
-			string PathAccumulator = "";
-			return CollectFilesImpl(Name, PathAccumulator, FileDescriptors, ref Index);
+			return CollectFilesImpl(Name, "", FileDescriptors, ref Index);
 		}
 
 		private int CollectFilesImpl(string Name, string PathAccumulator, List<FileDescriptor> FileDescriptors, ref int Index)
@@ -519,7 +518,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 					FileDescriptors.Add(fd);
 
 					FormatEtc fmtetc = new FormatEtc(CF_FILECONTENTS, "FileContents", Index, true, Tymed.TYMED_HGLOBAL, 1) {
-						size_ = (uint)nSize
+						size_ = nSize
 					};
 
 					DelayRenderData(fmtetc);
@@ -767,10 +766,7 @@ namespace Proxy.Mono.Common.PrxClipboard
 
 						// Blocks until the remote peer has written the file, so the pasteboard
 						// gets a path only after the contents exist.
-						hr = Task.Run(async () => {
-							int innerHr = await RenderDataViaDataset(fmtcontents);
-							return innerHr;
-						}).Result;
+						hr = Task.Run(async () => await RenderDataViaDataset(fmtcontents)).Result;
 
 						Log.WriteInfo(0x80000000UL, "SetDataForType: resuming from rendering to {0} via dataset, result {1}", sParents, hr);
 
