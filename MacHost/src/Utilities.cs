@@ -22,7 +22,7 @@ namespace MacHost
 		public const int OSXYosemite = 1010;
 
 		/// <summary>
-		/// Log level passed to WriteError for version parse failures.
+		/// Log category passed to WriteError for version parse failures.
 		/// </summary>
 		private const ulong FatalLog = 0x200000;
 		#endregion
