@@ -86,7 +86,6 @@ namespace MacHost.Tests
 			psi.Environment ["HOME"] = Home;
 			psi.Environment ["TMPDIR"] = Home;
 			psi.Environment ["PATH"] = Path.Combine (Repo, "stubs/bin") + ":" + System.Environment.GetEnvironmentVariable ("PATH");
-			psi.Environment ["MACHOST_BUNDLE"] = Bundle;
 			if (LaunchUrl != null)
 				psi.Environment ["MACHOST_OPEN_URL"] = LaunchUrl;
 		}
